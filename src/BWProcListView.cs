@@ -8,14 +8,13 @@ namespace JalnoVio
 	public class BWProcListView : BWProcViewIfc
 	{
 
-		ListView _ctrl;
+		ListView _ctrl = new ListView ();
 
 		event SelectProcess OnSelectProcess;
 
 		public Control init (SelectProcess cbSelProc)
 		{
 			OnSelectProcess += cbSelProc;
-			_ctrl = new ListView ();
 			_ctrl.Dock = DockStyle.Fill;
 			_ctrl.View = View.LargeIcon;
 			_ctrl.ShowGroups = true;
@@ -26,7 +25,8 @@ namespace JalnoVio
 			_ctrl.HideSelection = true;
 			_ctrl.ItemSelectionChanged += prcList_ItemSelectionChanged;
 			_ctrl.Font = BWFontFactory.get(Control.DefaultFont);
-			return _ctrl;
+			// A ToolStripPanel holds only tool strips, so the list is hosted in one.
+			return new ToolStrip (new ToolStripControlHost (_ctrl) { AutoSize = false, Size = new Size (160, 400) }) { GripStyle = ToolStripGripStyle.Hidden };
 		}
 
 		void prcList_ItemSelectionChanged (object sender, ListViewItemSelectionChangedEventArgs e)

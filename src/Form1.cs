@@ -46,7 +46,7 @@ namespace JalnoVio
 
             if (BWSubsys.UseZorderModality)
                 _dlgTag = new BWDialogTag(this);
-            _uiCtrl = new BWController(this);
+            _uiCtrl = createController(pContent);
             _uiCtrl.View = pContent;
             // Exposes the UI thread's synchronization context and the controller to other
             // components through the global dictionary. Add throws if either key already exists,
@@ -96,6 +96,14 @@ namespace JalnoVio
             Application.AddMessageFilter(this);
 
             addSpecialActions();
+        }
+
+        /// <summary>
+        /// The controller that runs this window; FormHybrid puts the hybrid controller in its place.
+        /// </summary>
+        protected virtual BWController createController(BWContentPane view)
+        {
+            return new BWController(this);
         }
 
         public BWDialogTag getDlgTag()
@@ -288,7 +296,7 @@ namespace JalnoVio
                 toolStrip1.Renderer = tsr;
             }
 
-            _procNav = new BWProcToolstrip();
+            _procNav = new BWProcListView();
             _procNav.addNavGroup("Prozesse", true);
 
             _defaultLogo = BWLAF.getSysLogo();

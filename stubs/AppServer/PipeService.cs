@@ -1,0 +1,77 @@
+// Stand-in for the application server, the web front-end server and the controller service (not available here): started by start.sh and by the tests on 127.0.0.1.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading;
+using BFivePipes;
+
+namespace AppServer
+{
+    /// <summary>The controller service: one pipe client at a time, line messages of BFivePipes.PipeMsg.</summary>
+    static class PipeService
+    {
+        static NamedPipeServerStream current;
+
+        static PipeMsg State(PipeMsg.Code code, int state) => new PipeMsg(code, "", new KeyValuePair<string, string>("state", state.ToString()));
+
+        public static void Close() { try { current?.Dispose(); } catch (Exception) { } }
+
+        public static void Run(string name, WaitHandle stop, EventWaitHandle listening)
+        {
+            while (!stop.WaitOne(0))
+            {
+                try
+                {
+                    using (var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                    {
+                        current = pipe;
+                        listening.Set();
+                        pipe.WaitForConnection();
+                        Program.Log("pipe client connected");
+                        Talk(pipe);
+                        Program.Log("pipe client disconnected");
+                    }
+                }
+                catch (Exception ex) when (!(ex is ThreadAbortException))
+                {
+                    if (stop.WaitOne(0)) return;
+                    Program.Log("pipe error: " + ex.Message);
+                    stop.WaitOne(500); // do not spin if the pipe cannot be created
+                }
+            }
+        }
+
+        static void Talk(NamedPipeServerStream pipe)
+        {
+            var enc = new UTF8Encoding(false);
+            var reader = new StreamReader(pipe, enc, false);
+            var writer = new StreamWriter(pipe, enc) { NewLine = "\n" };
+            writer.AutoFlush = true; // only now: before the client connected this throws under Mono
+            Action<PipeMsg> send = m => { writer.WriteLine(m.ToLine()); Program.Log("pipe sent " + m); };
+
+            send(new PipeMsg(PipeMsg.Code.CONTROLLER_LOOK_FOR_CONTROLLER_INFO, ""));
+            string line;
+            while ((line = reader.ReadLine()) != null)
+            {
+                if (line.Length == 0) continue;
+                PipeMsg msg;
+                try { msg = PipeMsg.Parse(line); }
+                catch (FormatException ex) { Program.Log("pipe bad message: " + ex.Message); continue; }
+                Program.Log("pipe received " + msg);
+                switch (msg.OpCode)
+                {
+                    case PipeMsg.Code.SERVER_CONTROLLER_INFO:
+                        send(State(PipeMsg.Code.SERVER_CONTROLLER_APPSERVICESTATE, (int)PipeMsg.AppServiceState.RUNNING));
+                        send(State(PipeMsg.Code.SERVER_CONTROLLER_APPSERVERSTATE, (int)PipeMsg.AppServerState.WEB_RUNNING));
+                        break;
+                    case PipeMsg.Code.SERVICE_STOP_SERVER:
+                        Program.Log("server stopped");
+                        send(State(PipeMsg.Code.SERVER_CONTROLLER_APPSERVERSTATE, (int)PipeMsg.AppServerState.PROCESSING));
+                        break;
+                }
+            }
+        }
+    }
+}
