@@ -37,6 +37,9 @@ namespace JalnoVio {
             _thread.IsBackground = true;
             _thread.SetApartmentState(ApartmentState.STA);
             _thread.Start(impl);
+            // Under Mono, text layout breaks when two threads set it up at once, so the caller
+            // goes on only once the splash window is built.
+            while (_impl == null && _thread.IsAlive) Thread.Sleep(10);
         }
 
         public void stop() {

@@ -60,7 +60,6 @@ namespace BWSmartClientCore
     {
         public static Hashtable _globalDict = new Hashtable();
 
-        SynchronizationContext _sync;
         BWContentPane _view;
 
         public BWControllerUIIfc UIController { get; private set; }
@@ -86,16 +85,18 @@ namespace BWSmartClientCore
             UIController = ui;
             Sessions = new List<BWSession>();
             DlgContainer = new BWDialogContainer();
-            _sync = SynchronizationContext.Current;
         }
 
         /// <summary>
-        /// Reads the configuration the controllers rest on before the first window.
+        /// Reads the configuration the controllers rest on before the first window. Text layout
+        /// is set up here on the UI thread: under Mono it breaks when a second thread (the
+        /// splash) sets it up at the same time.
         /// </summary>
         public static void initConfig(string[] args)
         {
             BWLog.dbgFileLog("Start: " + string.Join(" ", args.Skip(1)), null);
             BWConfig.Com.getValue(string.Empty, "conmode");
+            TextRenderer.MeasureText(BWVersion.AppVersion, Control.DefaultFont);
         }
 
         /// <summary>
@@ -106,12 +107,12 @@ namespace BWSmartClientCore
         }
 
         /// <summary>
-        /// Runs op on the UI thread, or at once where there is none.
+        /// Runs op on the thread of the content pane, later when called from another thread.
         /// </summary>
         internal void ui(Action op)
         {
-            if (_sync != null && SynchronizationContext.Current != _sync)
-                _sync.Post(o => op(), null);
+            if (_view != null && _view.IsHandleCreated && _view.InvokeRequired)
+                _view.BeginInvoke(op);
             else
                 op();
         }
