@@ -74,6 +74,7 @@ namespace JalnoVio
 
             // The stored bounds are adjusted to the current screens, so a window saved on a
             // monitor that is now gone still opens where it can be seen.
+            StartPosition = FormStartPosition.Manual;
             Bounds = BWSysUtils.screenAdjust(BWXmlAppSettings.Default.getViewBounds(Properties.Settings.Default.MainDlgBounds));
             WindowState = BWXmlAppSettings.Default.getViewState(FormWindowState.Normal);
 

@@ -1,0 +1,133 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using BWSmartClientCore;
+using Xunit;
+
+namespace JalnoVio.Tests
+{
+    public class StartTests
+    {
+        /// <summary>
+        /// Runs in the program's own application domain: reads the main window once it shows,
+        /// then ends the program.
+        /// </summary>
+        static void probeMainWindow()
+        {
+            Application.Idle += (o, e) =>
+            {
+                Form1 main = Application.OpenForms.OfType<Form1>().FirstOrDefault(f => f.Visible);
+                if (main == null || AppDomain.CurrentDomain.GetData("title") != null) return;
+                AppDomain.CurrentDomain.SetData("title", main.Text);
+                AppDomain.CurrentDomain.SetData("state", Ui.find<StatusStrip>(main, "statusStrip1").Items["siComState"].Text);
+                AppDomain.CurrentDomain.SetData("procList", Ui.find<ToolStripContainer>(main, "raftingContainer").LeftToolStripPanel.Controls.Count);
+                AppDomain.CurrentDomain.SetData("loginPane", Ui.find<BWContentPane>(main, "pContent").Controls[0].GetType().Name);
+                AppDomain.CurrentDomain.SetData("menu", Ui.item(main, "menuStrip1", "procs").Text + "," + Ui.item(main, "toolStrip1", "tbCancel").Enabled);
+                main.BeginInvoke(new MethodInvoker(Application.Exit));
+            };
+        }
+
+        [Fact]
+        public void ProgramOpensTheMainWindowFromTheConfiguration()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            AppDomain d = AppDomain.CreateDomain("JalnoVio", null, new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, "JalnoVio.exe.config") });
+            d.DoCallBack(probeMainWindow);
+            Assert.Equal(0, d.ExecuteAssembly(Path.Combine(dir, "JalnoVio.exe")));
+            Assert.Equal("JalnoVio SmartClient", d.GetData("title"));
+            Assert.Equal("Offline", d.GetData("state"));
+            Assert.Equal(1, d.GetData("procList"));
+            Assert.Equal("WebBrowser", d.GetData("loginPane"));
+            Assert.Equal("Prozesse,False", d.GetData("menu"));
+            AppDomain.Unload(d);
+        }
+
+        [Fact]
+        public void SavedBoundsComeBackUnlessTheDialogVersionIsNewer()
+        {
+            Form1 f = Ui.show<Form1>();
+            f.Bounds = new Rectangle(40, 50, 800, 600);
+            f.syscmd_saveDlgBounds();
+            f.Dispose();
+            f = Ui.show<Form1>();
+            Assert.Equal(new Rectangle(40, 50, 800, 600), f.Bounds);
+            f.Dispose();
+
+            BWXmlAppSettings.Default.setViewVersion(new Version(0, 5));
+            f = Ui.show<Form1>();
+            Assert.Equal(BWLAF.getDefaultDlgBounds(), f.Bounds);
+            Assert.Equal(BWLAF.getDlgVersion(), BWXmlAppSettings.Default.getViewVersion());
+            f.Dispose();
+        }
+
+        [Fact]
+        public void StartParamsKeepTheFirstValueAndGiveDefaults()
+        {
+            // Every key is present after the start, unset ones as null: defaults come later.
+            Assert.False(StartParams.setDefault(StartParams.ParamKey.devel, "true"));
+            Assert.Equal("x", StartParams.getParam(StartParams.ParamKey.devel, "x"));
+            Assert.True(StartParams.getBoolParam(StartParams.ParamKey.preauth, true));
+            Assert.False(StartParams.getBoolParam(StartParams.ParamKey.performupdate));
+        }
+
+        [Fact]
+        public void LoginConfigurationGivesHostsAliasesLanguagesAndPersistence()
+        {
+            BWLogin.ChoiceArrayItem[] hosts = BWLogin.getHosts();
+            Assert.Equal(new[] { "online", "offline" }, hosts.Select(h => h.Mode));
+            Assert.Equal("http://127.0.0.1:8731/", BWLogin.getDefaultServer());
+            Assert.Equal(hosts[1].Value, BWLogin.getUpdateServer());
+            Assert.Equal("Anwendungsserver", BWLogin.lookupAlias("HTTP://127.0.0.1:8731/"));
+            Assert.Equal("http://other/", BWLogin.lookupAlias("http://other/"));
+            Assert.Equal(new[] { "Deutsch", "English" }, BWLogin.getLanguages().Select(l => l.DisplayName));
+            Assert.Equal("?", BWLogin.getLanguages()[0].Mode);
+            Assert.True(BWLogin.persist());
+            Assert.False(BWLogin.persist("password", true));
+            Assert.True(BWLogin.persist("missing", true));
+        }
+
+        [Fact]
+        public void LoginPageIsTheConfiguredFileElseTheEmbeddedDefault()
+        {
+            string uri = null, content = null;
+            Assert.True(BWLoginPageFactory.verifyPage(ref uri, ref content, "JalnoVioRes.Synergy_LoginFallBack.html", "welcome", "html", "defsrc"));
+            Assert.Contains("id=\"id_do_login\"", content);
+
+            string page = Path.Combine(Path.GetTempPath(), "jalnovio-login.html");
+            File.WriteAllText(page, "<html><body id='own'></body></html>");
+            BWLAF.Default.setValue(page, "welcome", "html", "src");
+            try
+            {
+                uri = content = null;
+                Assert.True(BWLoginPageFactory.verifyPage(ref uri, ref content, string.Empty, "welcome", "html", "src"));
+                Assert.Equal(page, uri);
+                Assert.IsType<BWHtmlLoginPage>(BWLoginPageFactory.createPage(null, false));
+
+                // A relative page that the base URL does not serve counts as missing.
+                BWLAF.Default.setValue("nothere.html", "welcome", "html", "src");
+                BWVars.BaseUrl = "http://127.0.0.1:9/";
+                uri = content = null;
+                Assert.False(BWLoginPageFactory.verifyPage(ref uri, ref content, string.Empty, "welcome", "html", "src"));
+                Assert.Null(uri);
+            }
+            finally
+            {
+                BWLAF.Default.setValue(string.Empty, "welcome", "html", "src");
+            }
+        }
+
+        [Fact]
+        public void LookAndFeelTextsAndValues()
+        {
+            Assert.Equal("Online", BWLAF.getFieldText("online", "x"));
+            Assert.Equal("x", BWLAF.getFieldText("nothing", "x"));
+            Assert.Equal(new Version(1, 0), BWLAF.getDlgVersion());
+            Assert.Equal(new Rectangle(100, 100, 1024, 700), BWLAF.getDefaultDlgBounds());
+            Assert.Equal(24, BWLAF.getToolStripItemSize());
+            Assert.Equal(Border3DStyle.Adjust, BWLAF.getLogoBorder());
+            Assert.Equal(120, BWLAF.getLogoWidth(10));
+        }
+    }
+}
