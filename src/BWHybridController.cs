@@ -976,7 +976,7 @@ namespace JalnoVio
             // login is done.
             wb.Size = Size.Empty;
 
-            if (StartParams.getBoolParam(StartParams.ParamKey.logcef, false))
+            if (Array.IndexOf(new[] { "true", "file" }, StartParams.getParam(StartParams.ParamKey.logcef, "false")) >= 0)
             {
                 wb.ConsoleMessage += Browser_ConsoleMessage;
             }

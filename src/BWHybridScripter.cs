@@ -1018,7 +1018,7 @@ namespace JalnoVio
         {
             try
             {
-                var reply = new System.Net.NetworkInformation.Ping().Send("8.8.8.8");
+                var reply = new System.Net.NetworkInformation.Ping().Send(StartParams.getParam(StartParams.ParamKey.pinghost, "8.8.8.8"));
                 bool success = reply.Status == System.Net.NetworkInformation.IPStatus.Success;
                 return success;
             }

@@ -659,7 +659,7 @@ namespace JalnoVio
             if (pi.Level > 0) // only toplevel
                 return false;
 
-            ToolStripItem[] items = menuStrip1.Items.Find(pi.UniqueID, true);
+            ToolStripItem[] items = BWMenu.findItems(menuStrip1.Items, pi.UniqueID);
             if (items != null && items.Length > 0)
             {
                 ToolStripMenuItem item = (ToolStripMenuItem)items[0];
@@ -682,7 +682,7 @@ namespace JalnoVio
             if (pi.Level > 0) // only toplevel
                 return false;
 
-            ToolStripItem[] items = menuStrip1.Items.Find(pi.UniqueID, true);
+            ToolStripItem[] items = BWMenu.findItems(menuStrip1.Items, pi.UniqueID);
             if (items != null && items.Length > 0)
             {
                 ToolStripItem item = items[0];
@@ -1792,7 +1792,7 @@ namespace JalnoVio
                     f.FormClosing += delegate(Object o, FormClosingEventArgs e)
                     {
                         _isCCActive = false;
-                        ToolStripItem[] items = menuStrip1.Items.Find("switchConsole", true);
+                        ToolStripItem[] items = BWMenu.findItems(menuStrip1.Items, "switchConsole");
                         if (items != null && items.Length > 0)
                             ((ToolStripMenuItem)items[0]).Checked = false;
                     };

@@ -35,8 +35,9 @@ namespace JalnoVio {
                         // Creating frm first installs the WinForms synchronization context, which
                         // FromCurrentSynchronizationContext requires. The close then runs on this
                         // thread after 4 seconds.
+                        // Under Mono the message box is a form owned by frm that closing frm leaves open.
                         Task.Delay(TimeSpan.FromSeconds(4))
-                            .ContinueWith(t => frm.Close(), TaskScheduler.FromCurrentSynchronizationContext());
+                            .ContinueWith(t => { Array.ForEach(frm.OwnedForms, f => f.Close()); frm.Close(); }, TaskScheduler.FromCurrentSynchronizationContext());
                         #pragma warning restore CS4014 // Da dieser Aufruf nicht abgewartet wird, wird die Ausführung der aktuellen Methode fortgesetzt.
                         frm.BringToFront();
                         MessageBox.Show(frm, "Die Anwendung wird zur Zeit durch ein Software-Update geblockt. Bitte warten Sie einen Moment und wiederholen dann den Start.", "Software-Update", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);

@@ -36,7 +36,8 @@ namespace JalnoVio {
             usesysscale,
             updlaunched,
             maxtablen,
-            logcef
+            logcef,
+            pinghost
         }
 
         static private Dictionary<ParamKey, string> paramMap;

@@ -62,7 +62,9 @@ namespace AppServer
 
         Reply Login(JObject o)
         {
-            if (!users.TryGetValue((string)o["user"] ?? "", out string expected)) return Error(403, "UNKNOWN_USER");
+            // An empty user name is the server's default login (syscmd:defLogin), with no password.
+            string expected = "";
+            if ((string)o["user"] != "" && !users.TryGetValue((string)o["user"] ?? "", out expected)) return Error(403, "UNKNOWN_USER");
             if (expected != ((string)o["password"] ?? "")) return Error(403, "INVALID_PASSWD");
             byte[] rnd = new byte[16];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(rnd);

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using BFivePipes;
@@ -63,8 +64,12 @@ namespace AppServer
                 switch (msg.OpCode)
                 {
                     case PipeMsg.Code.SERVER_CONTROLLER_INFO:
+                        // The server starts only when the checkstartupfile it is given lies in one of the checkstartupdir folders.
+                        string file = msg.Args.TryGetValue("checkstartupfile", out file) ? file : "";
+                        string dirs = msg.Args.TryGetValue("checkstartupdir", out dirs) ? dirs : "";
+                        bool found = file == "" || dirs.Split(';').Any(d => d != "" && File.Exists(Path.Combine(d, file)));
                         send(State(PipeMsg.Code.SERVER_CONTROLLER_APPSERVICESTATE, (int)PipeMsg.AppServiceState.RUNNING));
-                        send(State(PipeMsg.Code.SERVER_CONTROLLER_APPSERVERSTATE, (int)PipeMsg.AppServerState.WEB_RUNNING));
+                        send(State(PipeMsg.Code.SERVER_CONTROLLER_APPSERVERSTATE, (int)(found ? PipeMsg.AppServerState.WEB_RUNNING : PipeMsg.AppServerState.FAILED)));
                         break;
                     case PipeMsg.Code.SERVICE_STOP_SERVER:
                         Program.Log("server stopped");

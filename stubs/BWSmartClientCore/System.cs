@@ -505,17 +505,26 @@ namespace BWSmartClientCore
     }
 
     /// <summary>
-    /// The local application service: the program that Subsys startup/appservicecmd names.
+    /// The local application service: the program that Subsys startup/appservicecmd names. One
+    /// left running by an earlier start is found by its program name.
     /// </summary>
     public class BWAppServiceProxy
     {
         public static BWAppServiceProxy Default = new BWAppServiceProxy();
         Process _service;
 
+        static string Cmd { get { return BWSubsys.Default.getValue(string.Empty, "startup", "appservicecmd"); } }
+
+        static Process[] running()
+        {
+            return Cmd.Length == 0 ? new Process[0] : Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Cmd));
+        }
+
         public bool start()
         {
-            string cmd = BWSubsys.Default.getValue(string.Empty, "startup", "appservicecmd");
+            string cmd = Cmd;
             if (cmd.Length == 0) return false;
+            if (running().Length > 0) return true;
             try
             {
                 _service = Process.Start(new ProcessStartInfo(cmd) { UseShellExecute = false });
@@ -530,9 +539,13 @@ namespace BWSmartClientCore
 
         public void stop(bool wait)
         {
-            if (_service == null || _service.HasExited) return;
-            _service.Kill();
-            if (wait) _service.WaitForExit();
+            List<Process> all = running().ToList();
+            if (_service != null && !_service.HasExited && !all.Exists(p => p.Id == _service.Id)) all.Add(_service);
+            foreach (Process p in all)
+            {
+                p.Kill();
+                if (wait) p.WaitForExit();
+            }
             _service = null;
         }
     }

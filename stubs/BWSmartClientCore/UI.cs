@@ -152,12 +152,18 @@ namespace BWSmartClientCore
         [XmlIgnore] public BWSession Session;
 
         /// <summary>
+        /// Hears each command run, e.g. the recorder of the BWAutoClient tool.
+        /// </summary>
+        public static event Action<string> OnExecute;
+
+        /// <summary>
         /// Runs the command: syscmd calls go to the main window by reflection, others to the
         /// session.
         /// </summary>
         public void execute()
         {
             if (string.IsNullOrEmpty(Cmd)) return;
+            if (OnExecute != null) OnExecute(Cmd);
             if (Cmd.StartsWith("syscmd:", StringComparison.OrdinalIgnoreCase))
             {
                 BWMethod m = BWMethod.parse(Cmd, new object[] { this });
@@ -222,7 +228,7 @@ namespace BWSmartClientCore
         public static ToolStripItemCollection findCollection(ToolStrip strip, string key)
         {
             if (string.IsNullOrEmpty(key)) return strip.Items;
-            ToolStripMenuItem mi = strip.Items.Find(key, true).OfType<ToolStripMenuItem>().FirstOrDefault();
+            ToolStripMenuItem mi = BWMenu.findItems(strip.Items, key).OfType<ToolStripMenuItem>().FirstOrDefault();
             return mi != null ? mi.DropDownItems : strip.Items;
         }
     }
@@ -240,6 +246,15 @@ namespace BWSmartClientCore
                 mi.Session = Session;
                 mi.createItem(strip.Items, null);
             }
+        }
+
+        /// <summary>
+        /// The entries named key at any depth (Mono's Items.Find does not search drop-downs).
+        /// </summary>
+        public static ToolStripItem[] findItems(ToolStripItemCollection items, string key)
+        {
+            return items.Cast<ToolStripItem>().SelectMany(ti => (BWSysUtils.equalsIgnoreCase(ti.Name, key) ? new[] { ti } : new ToolStripItem[0])
+                .Concat(ti is ToolStripDropDownItem ? findItems(((ToolStripDropDownItem)ti).DropDownItems, key) : new ToolStripItem[0])).ToArray();
         }
 
         public static void travertItems(ToolStripItemCollection items, Action<ToolStripMenuItem> a)
@@ -303,7 +318,7 @@ namespace BWSmartClientCore
         public static void processKeys(ToolStrip strip, LockLevel lvl, bool state, params string[] ids)
         {
             foreach (string id in ids)
-                foreach (ToolStripItem ti in strip.Items.Find(id, true))
+                foreach (ToolStripItem ti in BWMenu.findItems(strip.Items, id))
                 {
                     switch (lvl)
                     {
@@ -331,17 +346,22 @@ namespace BWSmartClientCore
         }
     }
 
+    /// <summary>
+    /// The entries of a tool strip: buttons, and menu items (e.g. the tools of the tab strip).
+    /// </summary>
     [XmlRoot("tbcontainer")]
     public class TBContainer
     {
-        [XmlElement("button")] public List<BWToolStripElement> Items = new List<BWToolStripElement>();
+        [XmlElement("button", typeof(BWToolStripElement)), XmlElement("item", typeof(BWMenuItem))]
+        public List<BWMenuElement> Items = new List<BWMenuElement>();
 
         public void applyTo(ToolStrip strip, BWSession s)
         {
-            foreach (BWToolStripElement e in Items)
+            foreach (BWMenuElement e in Items)
             {
                 e.Session = s;
-                e.createButton(strip);
+                if (e is BWToolStripElement) ((BWToolStripElement)e).createButton(strip);
+                else e.createItem(strip.Items, null);
             }
         }
     }
@@ -638,14 +658,21 @@ namespace BWSmartClientCore
         }
 
         /// <summary>
-        /// Saves an image of the control as a PNG in the log folder and answers its path.
+        /// Saves an image of the control as it shows on the screen (a window with its frame) as a
+        /// PNG in the log folder and answers its path. Taken from the screen, as Mono's
+        /// DrawToBitmap leaves out the child controls.
         /// </summary>
         public static string screenShot(Control c)
         {
             string f = Path.Combine(BWRuntime.LogDir, string.Format("screenshot_{0:yyyyMMdd_HHmmss_fff}.png", DateTime.Now));
-            using (Bitmap b = new Bitmap(c.Width, c.Height))
+            Rectangle r = c is Form ? c.Bounds : c.RectangleToScreen(c.ClientRectangle);
+            // A menu that ran the command is closed and the window painted again first.
+            Application.DoEvents();
+            c.Refresh();
+            using (Bitmap b = new Bitmap(r.Width, r.Height))
             {
-                c.DrawToBitmap(b, new Rectangle(Point.Empty, c.Size));
+                using (Graphics g = Graphics.FromImage(b))
+                    g.CopyFromScreen(r.Location, Point.Empty, r.Size);
                 b.Save(f, ImageFormat.Png);
             }
             BWLog.dbg("Screenshot: " + f);

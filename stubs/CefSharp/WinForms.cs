@@ -87,6 +87,8 @@ namespace CefSharp.WinForms
             return Task.FromResult(new JavascriptResponse { Success = true });
         }
 
+        // What a console message of the page raises.
+        public void OnConsoleMessage(ConsoleMessageEventArgs e) => ConsoleMessage?.Invoke(this, e);
         public void ShowDevTools() => DevToolsShown = true;
         public void CloseDevTools() => DevToolsShown = false;
         public void Print() => PrintCount++;

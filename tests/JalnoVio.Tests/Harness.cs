@@ -61,6 +61,37 @@ namespace JalnoVio.Tests
             return f;
         }
 
+        /// <summary>
+        /// Answers every message box that opens with its first button (OK, Yes, Retry) and keeps its title.
+        /// </summary>
+        static System.Windows.Forms.Timer _answer;
+
+        public static System.Collections.Generic.List<string> answerDialogs()
+        {
+            var titles = new System.Collections.Generic.List<string>();
+            if (_answer != null) _answer.Dispose();
+            _answer = new System.Windows.Forms.Timer { Interval = 100 };
+            _answer.Tick += (o, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                {
+                    if (f.Tag == null) titles.Add(f.Text);
+                    f.Tag = titles;
+                    f.Controls.OfType<Button>().First().PerformClick();
+                }
+            };
+            _answer.Start();
+            return titles;
+        }
+
+        /// <summary>
+        /// Points the configured login host at the stand-in.
+        /// </summary>
+        public static void useServer(string uri)
+        {
+            XMLUtils.selectNode(BWLogin.Default.DocElement, "hosts", "host").InnerText = uri;
+        }
+
         public static T find<T>(Control root, string name) where T : Control
         {
             return (T)root.Controls.Find(name, true).First();
@@ -68,7 +99,7 @@ namespace JalnoVio.Tests
 
         public static ToolStripItem item(Control root, string strip, string name)
         {
-            return find<ToolStrip>(root, strip).Items.Find(name, true).First();
+            return BWMenu.findItems(find<ToolStrip>(root, strip).Items, name).First();
         }
     }
 
