@@ -193,8 +193,6 @@ namespace BWSmartClientCore
             ui(() =>
             {
                 if (!Sessions.Contains(s)) return;
-                if (name == "sessionFinished" && s.RequestLogout == BWSession.LogoutState.NO && args["Reason"] == null)
-                    args["Reason"] = BWSession.LogoutState.RELOGIN.ToString();
                 UIController.triggerEvent(name, args);
             });
         }

@@ -505,8 +505,8 @@ namespace BWSmartClientCore
     }
 
     /// <summary>
-    /// The local application service: the program that Subsys startup/appservicecmd names. One
-    /// left running by an earlier start is found by its program name.
+    /// The local application service: the program that Subsys startup/appservicecmd names. Stop
+    /// also ends one left running by an earlier start, found by its program name.
     /// </summary>
     public class BWAppServiceProxy
     {
@@ -515,16 +515,10 @@ namespace BWSmartClientCore
 
         static string Cmd { get { return BWSubsys.Default.getValue(string.Empty, "startup", "appservicecmd"); } }
 
-        static Process[] running()
-        {
-            return Cmd.Length == 0 ? new Process[0] : Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Cmd));
-        }
-
         public bool start()
         {
             string cmd = Cmd;
             if (cmd.Length == 0) return false;
-            if (running().Length > 0) return true;
             try
             {
                 _service = Process.Start(new ProcessStartInfo(cmd) { UseShellExecute = false });
@@ -539,7 +533,8 @@ namespace BWSmartClientCore
 
         public void stop(bool wait)
         {
-            List<Process> all = running().ToList();
+            List<Process> all = Cmd.Length == 0 ? new List<Process>()
+                : Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Cmd)).ToList();
             if (_service != null && !_service.HasExited && !all.Exists(p => p.Id == _service.Id)) all.Add(_service);
             foreach (Process p in all)
             {

@@ -392,7 +392,16 @@ namespace BWSmartClientCore
             Button.DropDownItems.Add("Abdocken", null, (o, e) => { if (_owner != null) _owner.request(BWExtTabs.UNDOCK, this); });
         }
 
-        public void addProcessRef(BWPrcInfo pi) { _procs.RemoveAll(p => p.ProcessHandle == pi.ProcessHandle); _procs.Add(pi); }
+        /// <summary>
+        /// Holds the process; a newer report of a held process updates the held one, which keeps
+        /// its dialog.
+        /// </summary>
+        public void addProcessRef(BWPrcInfo pi)
+        {
+            BWPrcInfo known = _procs.Find(p => p.ProcessHandle == pi.ProcessHandle);
+            if (known == null) _procs.Add(pi);
+            else if (known != pi) known.update(pi);
+        }
 
         public int removeProcessRef(BWPrcInfo pi) { _procs.RemoveAll(p => p.ProcessHandle == pi.ProcessHandle); return _procs.Count; }
 
@@ -478,6 +487,7 @@ namespace BWSmartClientCore
         public BWExtTabStrip()
         {
             Tabs = new BWExtTabs(this);
+            Stretch = true;
         }
 
         public void setConfigFrag(BWConfigFrag frag)

@@ -142,7 +142,7 @@ namespace JalnoVio.Tests
             HybridForm f = Ui.show<HybridForm>();
             Assert.Equal(-1, scLogin(f, "demo"));
             Assert.Equal("error Der Applikations-Server startet noch, bitte erneut versuchen", f.Seen.Last());
-            Assert.False(f.Ctrl.exitRequest(0, "no browser yet"));
+            Assert.False(f.Ctrl.exitRequest(0, ""));
             f.Ctrl.initLogin();
             Assert.True(Ui.waitFor(() => f.Seen.Last() == "idle"));
             Assert.Equal(-1, scLogin(f, "demo", "000000"));
@@ -343,7 +343,7 @@ namespace JalnoVio.Tests
         {
             ChromiumWebBrowser wb = new ChromiumWebBrowser("about:blank");
             BWHybridScripter sc = new BWHybridScripter(null, wb);
-            Func<int, int, BWPrcInfo> prc = (h, master) => new BWPrcInfo(new System.Collections.Hashtable { { "Handle", h }, { "MasterHandle", master } });
+            Func<int, int, BWPrcInfo> prc = (h, m) => new BWPrcInfo(new System.Collections.Hashtable { { "Handle", h }, { "MasterHandle", m } });
             sc.updateProcessTabLabel(prc(5, -1), "Ein 'sehr' \"langer\" Name");
             with(Key.maxtablen, "8", () => sc.updateProcessTabLabel(prc(6, 2), "Ein 'sehr' \"langer\" Name"));
             sc.updateToolbarItem("tbSave", BWHybridScripter.TbiState.disabled);

@@ -238,6 +238,8 @@ namespace JalnoVio.Tests
             Assert.True(Ui.waitFor(() => _f.Shutdowns == 2 && _f._uiCtrl.CountSessions == 0));
 
             // fastexit: the close button logs out and ends without waiting.
+            _f.Dispose();
+            _f = Ui.show<ExitForm>();
             login();
             BWLAF.Default.setValue(true, "dialog", "fastexit");
             try
@@ -248,7 +250,7 @@ namespace JalnoVio.Tests
             {
                 BWLAF.Default.setValue(false, "dialog", "fastexit");
             }
-            Assert.Equal(3, _f.Shutdowns);
+            Assert.Equal(1, _f.Shutdowns);
             Assert.True(posted("logout", "SHUTDOWN"));
         }
     }
