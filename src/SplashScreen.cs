@@ -27,14 +27,18 @@ namespace JalnoVio
             Controls.Add(_progress);
         }
 
+        /// <summary>
+        /// Splash calls these on every tick; only a change repaints, since under Mono each
+        /// repaint from this thread competes with the main window's thread for the display.
+        /// </summary>
         public void setProgress(int perc)
         {
-            _progress.Value = perc;
+            if (_progress.Value != perc) _progress.Value = perc;
         }
 
         public void setStatus(string msg)
         {
-            _status.Text = msg;
+            if (_status.Text != msg) _status.Text = msg;
         }
     }
 }

@@ -120,8 +120,11 @@ namespace JalnoVio.Tests
             Assert.Equal(shots + 1, screenShots());
         }
 
-        [Fact]
-        public void UnhandledErrorsShowTheConfiguredTextAndAreLogged()
+        /// <summary>
+        /// Runs in an application domain of its own, where no other test answers message boxes:
+        /// raises the program's handlers of unhandled errors and keeps the boxes they show.
+        /// </summary>
+        static void raiseUnhandledErrors()
         {
             List<string> texts = new List<string>();
             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
@@ -136,22 +139,25 @@ namespace JalnoVio.Tests
             t.Start();
             MethodInfo onThread = typeof(Program).GetMethod("Application_ThreadException", BindingFlags.NonPublic | BindingFlags.Static);
             MethodInfo onDomain = typeof(Program).GetMethod("CurrentDomain_UnhandledException", BindingFlags.NonPublic | BindingFlags.Static);
+            onThread.Invoke(null, new object[] { null, new ThreadExceptionEventArgs(new ObjectDisposedException("gone")) });
+            texts.Add("-");
+            onThread.Invoke(null, new object[] { null, new ThreadExceptionEventArgs(new InvalidOperationException("kaputt")) });
+            onDomain.Invoke(null, new object[] { null, new UnhandledExceptionEventArgs(new ArgumentException("weg"), true) });
+            onDomain.Invoke(null, new object[] { null, new UnhandledExceptionEventArgs("kein Fehlerobjekt", false) });
+            t.Dispose();
+            AppDomain.CurrentDomain.SetData("texts", texts.ToArray());
+        }
+
+        [Fact]
+        public void UnhandledErrorsShowTheConfiguredTextAndAreLogged()
+        {
             long start = File.Exists(BWLog.LogFile) ? new FileInfo(BWLog.LogFile).Length : 0;
-            try
-            {
-                onThread.Invoke(null, new object[] { null, new ThreadExceptionEventArgs(new ObjectDisposedException("gone")) });
-                Assert.Empty(texts);
-                onThread.Invoke(null, new object[] { null, new ThreadExceptionEventArgs(new InvalidOperationException("kaputt")) });
-                onDomain.Invoke(null, new object[] { null, new UnhandledExceptionEventArgs(new ArgumentException("weg"), true) });
-                onDomain.Invoke(null, new object[] { null, new UnhandledExceptionEventArgs("kein Fehlerobjekt", false) });
-            }
-            finally
-            {
-                t.Dispose();
-            }
-            Assert.Equal(new[] { "Achtung: Die Anwendung hatte einen unbehandelten Systemfehler.",
+            AppDomain d = AppDomain.CreateDomain("errors", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            d.DoCallBack(raiseUnhandledErrors);
+            // An ObjectDisposedException shows nothing.
+            Assert.Equal(new[] { "-", "Achtung: Die Anwendung hatte einen unbehandelten Systemfehler.",
                 "Achtung: Die Anwendung muss wegen eines Systemfehlers beendet werden.",
-                "Achtung: Die Anwendung hatte einen unbehandelten Systemfehler." }, texts);
+                "Achtung: Die Anwendung hatte einen unbehandelten Systemfehler." }, (string[])d.GetData("texts"));
             string log = File.ReadAllText(BWLog.LogFile).Substring((int)start);
             Assert.DoesNotContain("gone", log);
             Assert.Contains("FATAL ThreadException" + Environment.NewLine + "System.InvalidOperationException: kaputt", log);

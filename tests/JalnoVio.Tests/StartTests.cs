@@ -75,6 +75,7 @@ namespace JalnoVio.Tests
         [Fact]
         public void LoginConfigurationGivesHostsAliasesLanguagesAndPersistence()
         {
+            Ui.useServer("http://127.0.0.1:8731/");
             BWLogin.ChoiceArrayItem[] hosts = BWLogin.getHosts();
             Assert.Equal(new[] { "online", "offline" }, hosts.Select(h => h.Mode));
             Assert.Equal("http://127.0.0.1:8731/", BWLogin.getDefaultServer());
