@@ -66,7 +66,7 @@ namespace JalnoVio.Tests
     {
         readonly HybridServer _srv;
 
-        public HybridTests(HybridServer srv) { _srv = srv; }
+        public HybridTests(HybridServer s) { _srv = s; }
 
         // initLogin is what the login page's load calls (under Mono the page never loads).
         static HybridForm start(string last = "idle")
@@ -224,7 +224,7 @@ namespace JalnoVio.Tests
             int pid = (int)vip(sc, "ExecProgram", "Name", "sh", "Args", new object[] { "-c", "sleep 30" }, "CbPid", "p", "CbExit", "e");
             Assert.Contains("BSession.emit(\"p\", " + pid + ")", f.Scripts);
             vip(sc, "KillProgram", "Pid", pid);
-            Assert.True(Ui.waitFor(() => f.Scripts.Any(x => x.StartsWith("BSession.emit(\"e\", ")), 5000));
+            Assert.True(Ui.waitFor(() => f.Scripts.Any(x => x.StartsWith("BSession.emit(\"e\", "))));
             Assert.False((bool)vip(sc, "IsProgInstalled", "Name", "editor"));
             Assert.True((bool)vip(sc, "CheckConnect"));
             vip(sc, "SetProgress", "Val", 40);
@@ -254,7 +254,7 @@ namespace JalnoVio.Tests
             public bool PreFilterMessage(ref Message m) { Got.Add(m.Msg); return true; }
         }
 
-        // The handler that the scheme's factory given to Cef makes, asked for url.
+        // The handler that the scheme's factory given to Cef makes for url.
         static Stream scheme(string name, string url, CefReturnValue expected = CefReturnValue.Cancel)
         {
             var h = (ResourceHandler)Cef.Settings.CefCustomSchemes.Single(c => c.SchemeName == name).SchemeHandlerFactory.Create(null, null, name, null);
@@ -266,7 +266,7 @@ namespace JalnoVio.Tests
         // PATH: each name is made such a program; started(n) answers those that ran.
         static void programs(string[] names, Action<Func<int, string[]>> a)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "jv-programs-" + Guid.NewGuid()), path = Environment.GetEnvironmentVariable("PATH");
+            string dir = Path.Combine(Path.GetTempPath(), "jv-" + Guid.NewGuid()), path = Environment.GetEnvironmentVariable("PATH");
             foreach (string f in names.Select(n => Path.Combine(dir, n)))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(f));
@@ -276,7 +276,7 @@ namespace JalnoVio.Tests
             Func<string[]> ran = () => names.Where(x => File.Exists(Path.Combine(dir, x) + ".ran")).ToArray();
             Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
             try { a(n => { Ui.waitFor(() => ran().Length >= n, 3000); return ran(); }); }
-            finally { Environment.SetEnvironmentVariable("PATH", path); }
+            finally { Environment.SetEnvironmentVariable("PATH", path); Directory.Delete(dir, true); }
         }
 
         [Fact]

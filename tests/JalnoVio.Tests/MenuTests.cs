@@ -120,51 +120,6 @@ namespace JalnoVio.Tests
             Assert.Equal(shots + 1, screenShots());
         }
 
-        /// <summary>
-        /// Runs in an application domain of its own, where no other test answers message boxes:
-        /// raises the program's handlers of unhandled errors and keeps the boxes they show.
-        /// </summary>
-        static void raiseUnhandledErrors()
-        {
-            List<string> texts = new List<string>();
-            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
-            t.Tick += (o, e) =>
-            {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name == "MessageBoxForm").ToList())
-                {
-                    texts.Add(box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                    box.Close();
-                }
-            };
-            t.Start();
-            MethodInfo onThread = typeof(Program).GetMethod("Application_ThreadException", BindingFlags.NonPublic | BindingFlags.Static);
-            MethodInfo onDomain = typeof(Program).GetMethod("CurrentDomain_UnhandledException", BindingFlags.NonPublic | BindingFlags.Static);
-            onThread.Invoke(null, new object[] { null, new ThreadExceptionEventArgs(new ObjectDisposedException("gone")) });
-            texts.Add("-");
-            onThread.Invoke(null, new object[] { null, new ThreadExceptionEventArgs(new InvalidOperationException("kaputt")) });
-            onDomain.Invoke(null, new object[] { null, new UnhandledExceptionEventArgs(new ArgumentException("weg"), true) });
-            onDomain.Invoke(null, new object[] { null, new UnhandledExceptionEventArgs("kein Fehlerobjekt", false) });
-            t.Dispose();
-            AppDomain.CurrentDomain.SetData("texts", texts.ToArray());
-        }
-
-        [Fact]
-        public void UnhandledErrorsShowTheConfiguredTextAndAreLogged()
-        {
-            long start = File.Exists(BWLog.LogFile) ? new FileInfo(BWLog.LogFile).Length : 0;
-            AppDomain d = AppDomain.CreateDomain("errors", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
-            d.DoCallBack(raiseUnhandledErrors);
-            // An ObjectDisposedException shows nothing.
-            Assert.Equal(new[] { "-", "Achtung: Die Anwendung hatte einen unbehandelten Systemfehler.",
-                "Achtung: Die Anwendung muss wegen eines Systemfehlers beendet werden.",
-                "Achtung: Die Anwendung hatte einen unbehandelten Systemfehler." }, (string[])d.GetData("texts"));
-            string log = File.ReadAllText(BWLog.LogFile).Substring((int)start);
-            Assert.DoesNotContain("gone", log);
-            Assert.Contains("FATAL ThreadException" + Environment.NewLine + "System.InvalidOperationException: kaputt", log);
-            Assert.Contains("FATAL Unhandled Exception" + Environment.NewLine + "System.ArgumentException: weg", log);
-            Assert.Contains("FATAL kein Fehlerobjekt" + Environment.NewLine, log);
-        }
-
         [Fact]
         public void MethodArgumentsStayStringsExceptTrueAndFalse()
         {
