@@ -481,7 +481,7 @@ namespace BWSmartClientCore
         public virtual void postCmd(string cmd, params object[] args)
         {
             if (_closed) return;
-            object handle = CurrentProc != null ? CurrentProc.UniqueID : null;
+            object handle = CurrentProc != null ? CurrentProc.UniqueID : "";
             _cmds.Add(() =>
             {
                 setBusy(true);

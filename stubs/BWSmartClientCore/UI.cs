@@ -482,7 +482,6 @@ namespace BWSmartClientCore
     public class BWExtTabStrip : ToolStrip
     {
         public BWExtTabs Tabs { get; private set; }
-        BWConfigFrag _frag;
 
         public BWExtTabStrip()
         {
@@ -492,7 +491,6 @@ namespace BWSmartClientCore
 
         public void setConfigFrag(BWConfigFrag frag)
         {
-            _frag = frag;
             Renderer = new BWConfigRenderer(frag);
         }
 

@@ -121,6 +121,26 @@ namespace JalnoVio.Tests
         }
 
         [Fact]
+        public void UnhandledErrorsShowAMessageAndAreLogged()
+        {
+            List<string> titles = Ui.answerDialogs();
+            MethodInfo onThread = typeof(Program).GetMethod("Application_ThreadException", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo onDomain = typeof(Program).GetMethod("CurrentDomain_UnhandledException", BindingFlags.NonPublic | BindingFlags.Static);
+            long start = File.Exists(BWLog.LogFile) ? new FileInfo(BWLog.LogFile).Length : 0;
+            onThread.Invoke(null, new object[] { null, new ThreadExceptionEventArgs(new ObjectDisposedException("gone")) });
+            Assert.Empty(titles);
+            onThread.Invoke(null, new object[] { null, new ThreadExceptionEventArgs(new InvalidOperationException("kaputt")) });
+            onDomain.Invoke(null, new object[] { null, new UnhandledExceptionEventArgs(new ArgumentException("weg"), true) });
+            onDomain.Invoke(null, new object[] { null, new UnhandledExceptionEventArgs("kein Fehlerobjekt", false) });
+            Assert.Equal(new[] { "Achtung", "Achtung", "Achtung" }, titles);
+            string log = File.ReadAllText(BWLog.LogFile).Substring((int)start);
+            Assert.DoesNotContain("gone", log);
+            Assert.Contains("FATAL ThreadException" + Environment.NewLine + "System.InvalidOperationException: kaputt", log);
+            Assert.Contains("FATAL Unhandled Exception" + Environment.NewLine + "System.ArgumentException: weg", log);
+            Assert.Contains("FATAL kein Fehlerobjekt" + Environment.NewLine, log);
+        }
+
+        [Fact]
         public void MethodArgumentsStayStringsExceptTrueAndFalse()
         {
             BWMethod m = BWMethod.parse("syscmd:toggleTool(BWClientConsole, true, miTool)", null);
