@@ -10,7 +10,7 @@ using BFivePipes;
 
 namespace AppServer
 {
-    /// <summary>The controller service: one pipe client at a time, line messages of BFivePipes.PipeMsg.</summary>
+    /// <summary>The controller service: each pipe client on a thread of its own, line messages of BFivePipes.PipeMsg.</summary>
     static class PipeService
     {
         static NamedPipeServerStream current;
@@ -23,25 +23,34 @@ namespace AppServer
         {
             while (!stop.WaitOne(0))
             {
+                NamedPipeServerStream pipe = null;
                 try
                 {
-                    using (var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
-                    {
-                        current = pipe;
-                        listening.Set();
-                        pipe.WaitForConnection();
-                        Program.Log("pipe client connected");
-                        Talk(pipe);
-                        Program.Log("pipe client disconnected");
-                    }
+                    // The next instance listens while a client is served, so that a client coming
+                    // as the last one leaves is taken, as by a pipe server with free instances.
+                    pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    current = pipe;
+                    listening.Set();
+                    pipe.WaitForConnection();
+                    Program.Log("pipe client connected");
+                    new Thread(() => Serve(pipe)) { IsBackground = true }.Start();
                 }
                 catch (Exception ex) when (!(ex is ThreadAbortException))
                 {
+                    pipe?.Dispose();
                     if (stop.WaitOne(0)) return;
                     Program.Log("pipe error: " + ex.Message);
                     stop.WaitOne(500); // do not spin if the pipe cannot be created
                 }
             }
+        }
+
+        static void Serve(NamedPipeServerStream pipe)
+        {
+            using (pipe)
+                try { Talk(pipe); }
+                catch (Exception ex) { Program.Log("pipe error: " + ex.Message); }
+            Program.Log("pipe client disconnected");
         }
 
         static void Talk(NamedPipeServerStream pipe)
