@@ -252,6 +252,8 @@ namespace BWSmartClientCore
             if (s == null) return;
             if (notifyServer) s.postCmd("logout", BWSession.LogoutState.RELOGIN.ToString());
             s.disposeComClient();
+            // The window hears of the lost connection while it still knows the session.
+            UIController.setConnected(null);
             foreach (BWPrcInfo pi in s.Procs.Where(p => p.Dialog != null))
                 DlgContainer.closeDialog(pi.Dialog.Id);
             Sessions.Remove(s);

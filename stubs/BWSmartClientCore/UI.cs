@@ -601,8 +601,11 @@ namespace BWSmartClientCore
                 object o;
                 if (!_cache.TryGetValue(name, out o))
                 {
-                    string f = new[] { "", ".png", ".gif", ".ico" }.Select(x => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "res", name + x))
-                        .FirstOrDefault(File.Exists);
+                    // File names match whatever their case, as on Windows.
+                    string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "res");
+                    string[] files = Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0];
+                    string f = new[] { "", ".png", ".gif", ".ico" }.Select(x => files.FirstOrDefault(p => string.Equals(Path.GetFileName(p), name + x, StringComparison.OrdinalIgnoreCase)))
+                        .FirstOrDefault(p => p != null);
                     o = f == null ? null : f.EndsWith(".ico") ? (object)new Icon(f) : new Bitmap(f);
                     _cache[name] = o;
                 }

@@ -283,7 +283,8 @@ namespace JalnoVio.Tests
         public void BrowserHandlersServeSchemesPopupsCertificatesDownloadsKeysAndConsole()
         {
             HybridForm f = login("demo");
-            Assert.Equal(BWResourceManager.getResource<Bitmap>("pp_on").Size, new Bitmap(scheme("res", "res://pp_on", CefReturnValue.Continue)).Size);
+            // The URI lowercases the name: res/Locked.png is found all the same.
+            Assert.Equal(new Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "res", "Locked.png")).Size, new Bitmap(scheme("res", "res://Locked", CefReturnValue.Continue)).Size);
             ScreenCache.set(new Bitmap(3, 2));
             Assert.Equal(new Size(3, 2), new Bitmap(scheme("bkg", "bkg://vipcap1t.png", CefReturnValue.Continue)).Size);
 

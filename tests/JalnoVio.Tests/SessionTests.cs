@@ -148,6 +148,7 @@ namespace JalnoVio.Tests
             login();
             Ctrl.requestLogout(BWSession.LogoutState.RELOGIN, null);
             Assert.True(Ui.waitFor(() => Ctrl.CountSessions == 0 && Ui.find<BWContentPane>(_f, "pContent").Controls[0] is WebBrowser));
+            Assert.Equal("Offline", status("siComState"));
             Assert.False(Ui.item(_f, "toolStrip1", "tbCancel").Enabled);
             Assert.True(Ui.item(_f, "menuStrip1", "miLogin").Enabled);
 
@@ -175,11 +176,13 @@ namespace JalnoVio.Tests
             login();
             serverEvent("sessionFinished", "{\"Reason\":\"RECYCLED\"}");
             Assert.True(Ui.waitFor(() => Ctrl.CountSessions == 0 && titles.Contains("Verbindungsabbruch")));
+            Assert.Equal("Offline", status("siComState"));
 
             login();
             _server.Dispose();
             // The question whether to end the session, then the message of its end.
             Assert.True(Ui.waitFor(() => Ctrl.CountSessions == 0 && titles.Count(t => t == "Verbindungsfehler") == 2));
+            Assert.Equal("Offline", status("siComState"));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -11,37 +12,45 @@ namespace JalnoVio.Tests
     public class StartTests
     {
         /// <summary>
-        /// Runs in the program's own application domain: reads the main window once it shows,
-        /// then ends the program.
+        /// Runs in the program's own application domain: prints what the main window shows once
+        /// it is up, then ends the program.
         /// </summary>
         static void probeMainWindow()
         {
             Application.Idle += (o, e) =>
             {
                 Form1 main = Application.OpenForms.OfType<Form1>().FirstOrDefault(f => f.Visible);
-                if (main == null || AppDomain.CurrentDomain.GetData("title") != null) return;
-                AppDomain.CurrentDomain.SetData("title", main.Text);
-                AppDomain.CurrentDomain.SetData("state", Ui.find<StatusStrip>(main, "statusStrip1").Items["siComState"].Text);
-                AppDomain.CurrentDomain.SetData("procList", Ui.find<ToolStripContainer>(main, "raftingContainer").LeftToolStripPanel.Controls.Count);
-                AppDomain.CurrentDomain.SetData("loginPane", Ui.find<BWContentPane>(main, "pContent").Controls[0].GetType().Name);
-                AppDomain.CurrentDomain.SetData("menu", Ui.item(main, "menuStrip1", "procs").Text + "," + Ui.item(main, "toolStrip1", "tbCancel").Enabled);
+                if (main == null || main.Tag != null) return;
+                main.Tag = main;
+                Console.WriteLine(string.Join("|", "window", main.Text, Ui.find<StatusStrip>(main, "statusStrip1").Items["siComState"].Text,
+                    Ui.find<ToolStripContainer>(main, "raftingContainer").LeftToolStripPanel.Controls.Count,
+                    Ui.find<BWContentPane>(main, "pContent").Controls[0].GetType().Name,
+                    Ui.item(main, "menuStrip1", "procs").Text, Ui.item(main, "toolStrip1", "tbCancel").Enabled));
                 main.BeginInvoke(new MethodInvoker(Application.Exit));
             };
+        }
+
+        /// <summary>
+        /// The entry of JalnoVio.Tests.exe, which the start test runs as a process of its own:
+        /// JalnoVio.exe runs in a domain with its own configuration, as if started itself.
+        /// </summary>
+        static int Main()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            AppDomain d = AppDomain.CreateDomain("JalnoVio", null, new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, "JalnoVio.exe.config") });
+            d.DoCallBack(probeMainWindow);
+            return d.ExecuteAssembly(Path.Combine(dir, "JalnoVio.exe"));
         }
 
         [Fact]
         public void ProgramOpensTheMainWindowFromTheConfiguration()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            AppDomain d = AppDomain.CreateDomain("JalnoVio", null, new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, "JalnoVio.exe.config") });
-            d.DoCallBack(probeMainWindow);
-            Assert.Equal(0, d.ExecuteAssembly(Path.Combine(dir, "JalnoVio.exe")));
-            Assert.Equal("JalnoVio SmartClient", d.GetData("title"));
-            Assert.Equal("Offline", d.GetData("state"));
-            Assert.Equal(1, d.GetData("procList"));
-            Assert.Equal("WebBrowser", d.GetData("loginPane"));
-            Assert.Equal("Prozesse,False", d.GetData("menu"));
-            AppDomain.Unload(d);
+            Process p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JalnoVio.Tests.exe") + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            var output = p.StandardOutput.ReadToEndAsync();
+            if (!p.WaitForExit(60000)) p.Kill();
+            Assert.Equal(0, p.ExitCode);
+            Assert.Contains("window|JalnoVio SmartClient|Offline|1|WebBrowser|Prozesse|False", output.Result);
         }
 
         [Fact]
