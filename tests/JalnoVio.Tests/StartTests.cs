@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using BWSmartClientCore;
 using Xunit;
@@ -12,8 +13,9 @@ namespace JalnoVio.Tests
     public class StartTests
     {
         /// <summary>
-        /// Runs in the program's own application domain: prints what the main window shows once
-        /// it is up, then ends the program.
+        /// Runs in the program's own application domain: once the main window shows, a thread
+        /// asks it every 100 ms (a window timer stops under Mono when the splash thread ends)
+        /// until the splash has faded out, then it prints what the window shows and ends.
         /// </summary>
         static void probeMainWindow()
         {
@@ -22,12 +24,19 @@ namespace JalnoVio.Tests
                 Form1 main = Application.OpenForms.OfType<Form1>().FirstOrDefault(f => f.Visible);
                 if (main == null || main.Tag != null) return;
                 main.Tag = main;
-                Console.WriteLine(string.Join("|", "window", main.Text, Ui.find<StatusStrip>(main, "statusStrip1").Items["siComState"].Text,
-                    Ui.find<ToolStripContainer>(main, "raftingContainer").LeftToolStripPanel.Controls.Count,
-                    Ui.find<BWContentPane>(main, "pContent").Controls[0].GetType().Name,
-                    Ui.item(main, "menuStrip1", "procs").Text, Ui.item(main, "toolStrip1", "tbCancel").Enabled));
-                main.BeginInvoke(new MethodInvoker(Application.Exit));
+                new Thread(() => { while (!(bool)main.Invoke(new Func<bool>(() => report(main)))) Thread.Sleep(100); }) { IsBackground = true }.Start();
             };
+        }
+
+        static bool report(Form1 main)
+        {
+            if (Application.OpenForms.OfType<SplashScreen>().Any()) return false;
+            Console.WriteLine(string.Join("|", "window", main.Text, Ui.find<StatusStrip>(main, "statusStrip1").Items["siComState"].Text,
+                Ui.find<ToolStripContainer>(main, "raftingContainer").LeftToolStripPanel.Controls.Count,
+                Ui.find<BWContentPane>(main, "pContent").Controls[0].GetType().Name,
+                Ui.item(main, "menuStrip1", "procs").Text, Ui.item(main, "toolStrip1", "tbCancel").Enabled));
+            Application.Exit();
+            return true;
         }
 
         /// <summary>
