@@ -32,10 +32,11 @@ namespace JalnoVio.Tests
 
         string status(string name) { return Ui.find<StatusStrip>(_f, "statusStrip1").Items[name].Text; }
 
+        // Waits for the session's start event too: only then does the window take up its errors.
         void login(string user = "demo", string passwd = "demo")
         {
             _f.login(_server.Uri, user, passwd, string.Empty, 0);
-            Assert.True(Ui.waitFor(() => Ctrl.CurrentSession != null && status("siComState") == "Online"));
+            Assert.True(Ui.waitFor(() => Ctrl.CurrentSession != null && status("siComState") == "Online" && Ui.item(_f, "toolStrip1", "tbCancel").Enabled));
         }
 
         void serverEvent(string name, string args)
