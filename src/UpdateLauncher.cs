@@ -43,6 +43,11 @@ namespace JalnoVio
                 }
             }
             catch (Exception) { }
+            finally
+            {
+                if (rKey != null)
+                    rKey.Close();
+            }
             return _prcUpdater;
         }
 
@@ -108,6 +113,7 @@ namespace JalnoVio
                     // other code returns true and the app keeps running.
                     if (p.ExitCode == 13)
                     {
+                        p.Dispose();
                         pi = new ProcessStartInfo(_prcUpdater);
                         pi.Arguments = "/a -refpath=" + path
                             + " -pid=" + Process.GetCurrentProcess().Id
@@ -128,11 +134,13 @@ namespace JalnoVio
                             Environment.Exit(0);
                         }
                     }
+                    p.Dispose();
                 } catch (Exception) {
                     MessageBox.Show("Fehler beim Starten des Update-Prozesses: " + _prcUpdater, "Online-Update nicht möglich",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);                    
-                    // An empty supporturl makes Process.Start throw here, outside any handler.
-                    Process.Start(StartParams.getParam(StartParams.ParamKey.supporturl, ""));
+                    // Without a supporturl no page is opened.
+                    if (!String.IsNullOrEmpty(StartParams.getParam(StartParams.ParamKey.supporturl, "")))
+                        Process.Start(StartParams.getParam(StartParams.ParamKey.supporturl, ""));
                 }
                 return true;
             }
@@ -142,9 +150,10 @@ namespace JalnoVio
                     + BWVersion.AppVersion + "\", und installieren Sie die neue Version.",
                     "Online-Update nicht möglich", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 var url = StartParams.getParam(StartParams.ParamKey.upgrurl, "");                
-                Process.Start(url);                
+                if (!String.IsNullOrEmpty(url))
+                    Process.Start(url);                
                 // Returns false only when no updater is installed; the download page comes from
-                // upgrurl.
+                // upgrurl, when it is set.
                 return false;
             }
         }

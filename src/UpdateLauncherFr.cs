@@ -27,6 +27,7 @@ namespace JalnoVio {
 
         internal UpdateLauncherFr() {
             RegistryKey rk = null;
+            UserCtx = "user".Equals(StartParams.getParam(StartParams.ParamKey.upgrctx, ""));
 
             // Ermitteln eines bevorzugt im lokalen Userprofil installierten Patcherprogram-URI
             try {
@@ -45,6 +46,10 @@ namespace JalnoVio {
             }
             catch (Exception) {
                 /* hier einfach mal ignorieren */
+            }
+            finally {
+                if (rk != null)
+                    rk.Close();
             }
         }
 
@@ -117,6 +122,7 @@ namespace JalnoVio {
                         psi = new ProcessStartInfo(PrcUpdater);
                         psi.Arguments = String.Join(" ", xps.Select(x => QuoteArg(String.Format("-{0}={1}", x.Key, x.Value))));
 
+                        p.Dispose();
                         p = new Process { StartInfo = psi };
                         p.Start();
 
@@ -128,11 +134,13 @@ namespace JalnoVio {
                         // if it returns false, the process exits at once.
                         if (sd == null || !sd.Invoke(-1)) Environment.Exit(0);   // wenn die ShutDown-Methode das nicht kann
                     }
+                    p.Dispose();
                 }
                 // hier einfach mal ignorieren - dann geht's eben ohne Update weiter
                 catch (Exception) {
                     MessageBox.Show("Fehler beim Starten des Update-Prozesses: " + PrcUpdater, "Online-Update nicht möglich", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                    Process.Start(StartParams.getParam(StartParams.ParamKey.supporturl, ""));
+                    if (!String.IsNullOrEmpty(StartParams.getParam(StartParams.ParamKey.supporturl, "")))
+                        Process.Start(StartParams.getParam(StartParams.ParamKey.supporturl, ""));
                 }
                 return true; // wir haben einen Patcher - egal was dieser zurückgeliefert hat
             }
@@ -141,7 +149,8 @@ namespace JalnoVio {
                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 
                 String updUrl = StartParams.getParam(StartParams.ParamKey.upgrurl,"");
-                Process.Start(updUrl);
+                if (!String.IsNullOrEmpty(updUrl))
+                    Process.Start(updUrl);
                 return false;
             }
         }

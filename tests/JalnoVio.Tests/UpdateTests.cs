@@ -22,6 +22,7 @@ namespace JalnoVio.Tests
 
         public UpdateTests()
         {
+            Directory.CreateDirectory(Ui.UserHome);
             File.Delete(_log);
             Environment.SetEnvironmentVariable("BUPDATER_LOG", _log);
         }
@@ -38,10 +39,10 @@ namespace JalnoVio.Tests
             Environment.SetEnvironmentVariable("BUPDATER_EXIT", null);
         }
 
-        static void register(RegistryKey hive, string name)
+        static void register(RegistryKey hive, string name, string path = null)
         {
             using (RegistryKey k = hive.CreateSubKey(Keys + name))
-                k.SetValue("PathName", Updater);
+                k.SetValue("PathName", path ?? Updater);
         }
 
         string[] recorded() { return File.Exists(_log) ? File.ReadAllLines(_log) : new string[0]; }
@@ -150,6 +151,22 @@ namespace JalnoVio.Tests
             using (Client c = new Client(BridgeMode, "upgrguid=g3"))
                 Assert.True(c.shown());
             Assert.Single(recorded());
+
+            // Without an updater, and with one that cannot start, a message and no crash.
+            List<string> titles = Ui.answerDialogs();
+            string noExe = Path.GetTempFileName();
+            try
+            {
+                Assert.False(new UpdateLauncher().StartUpdate(null));
+                register(Registry.LocalMachine, "B-Updater", noExe);
+                Assert.True(new UpdateLauncher().StartUpdate(null));
+                Assert.Equal(new[] { "Online-Update nicht möglich", "Online-Update nicht möglich" }, titles);
+            }
+            finally
+            {
+                typeof(UpdateLauncher).GetField("_prcUpdater", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+                File.Delete(noExe);
+            }
         }
 
         [Fact]
@@ -164,6 +181,14 @@ namespace JalnoVio.Tests
             string args = "|-usr=demo|-reposUrl=|-reposUsr=|-reposPwd=|-groups=";
             Assert.Equal(new[] { "-mode=quiet" + args, "-mode=autorun" + args + "|-pidClient=" + Process.GetCurrentProcess().Id }, recorded());
             Assert.Equal(-1, shutdown);
+
+            // The user's own updater with upgrctx=user.
+            Registry.LocalMachine.DeleteSubKeyTree(Keys + "BWise-Updater");
+            register(Registry.CurrentUser, "BWise-Updater");
+            Assert.False(new UpdateLauncherFr().IsUpdaterAvailable());
+            HybridServer.Params[StartParams.ParamKey.upgrctx] = "user";
+            try { Assert.True(new UpdateLauncherFr().IsUpdaterAvailable()); }
+            finally { HybridServer.Params[StartParams.ParamKey.upgrctx] = null; }
         }
 
         [Fact]
