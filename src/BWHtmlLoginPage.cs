@@ -422,8 +422,10 @@ namespace JalnoVio
 				int timeout = BWConfig.Com.getValue(60000, "xmlrpc", "timeout");
 				BWRuntime.IsMag = true;
 				enablePane (false);
-				_uiCtrl.scLogin (srvn, user, passw, string.Empty, lang, timeout, false, 
+				int stat = _uiCtrl.scLogin (s.Value, user, passw, string.Empty, lang, timeout, false, 
 				                 svAgent, string.Empty, porte, string.Empty, null);
+				if (stat < 0)
+					enablePane (true);
 				return true;
 			}
 			return false;

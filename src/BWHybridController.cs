@@ -288,7 +288,8 @@ namespace JalnoVio
         void autoloadLogin(string uri, string user, string passwd, string token, int lang, int timeout,
             bool sync, string clientSpec, string shellProc, string clientID, String foreignKey, StarterDelegate sd)
         {
-
+            // Ends a start that initLogin made, so that the callbacks of this one run.
+            resetAppService();
             bool ok = startAppServer((sst) =>
                 {
                     switch (sst)
@@ -897,7 +898,7 @@ namespace JalnoVio
             BWHotKeyHook.addEntry(new BWHotKeyEntry(Keys.Shift | Keys.F6, "showServerDetails",
                 (root, c) =>
                 {
-                    getWebServerInfo();
+                    BWMessageBox.Show(View, BWMessageBoxType.INFO, "Server-Details", getWebServerInfo(), DialogResult.OK);
                     return true;
                 }));
 
@@ -1285,10 +1286,11 @@ namespace JalnoVio
                 BWLog.dbg("Open dialog: " + (String.IsNullOrEmpty(dlg.title) ? "Unknown" : dlg.title));
 
                 // Marks the page as modal while a top-level modal dialog is open; the browser is
-                // disabled only when the dialog has an owner.
-                Scripter.setTxModal(true);
+                // disabled only when the dialog has an owner. Before the browser is there, neither.
+                if (Scripter != null)
+                    Scripter.setTxModal(true);
                 // master dialog disable cefbrowser
-                if (owner != null)
+                if (owner != null && Browser != null)
                 {
                     Browser.Enabled = false;
                 }
@@ -1301,6 +1303,8 @@ namespace JalnoVio
             if (dlg.modal)
             {
                 BWLog.dbg("Open popupdialog: " + (String.IsNullOrEmpty(dlg.title) ? "Unknown" : dlg.title));
+                if (Scripter == null)
+                    return;
                 Scripter.setTxModal(true);
                 Browser.Enabled = false;
             }
@@ -1308,7 +1312,7 @@ namespace JalnoVio
 
         public override void popupDlgClosed(BWDialog dlg)
         {
-            if (dlg.modal)
+            if (dlg.modal && Scripter != null)
             {
                 Scripter.setTxModal(false);
                 Browser.Enabled = true;

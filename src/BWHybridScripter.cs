@@ -154,6 +154,8 @@ namespace JalnoVio
 
         public void dumpProcs()
         {
+            if (_ctrl.CurrentSession == null)
+                return;
             StringBuilder sb = new StringBuilder();
 
             sb.AppendFormat("Procs[{0}]", _ctrl.CurrentSession.Procs.Count).AppendLine();
@@ -224,7 +226,7 @@ namespace JalnoVio
             // try find master
             List<BWPrcInfo> pil = _ctrl.CurrentSession.Procs.FindAll(
                 pi => pi.MasterHandle == masterHandle);
-            pil.Sort((p1, p2) => { return p2.LastAccessTime > p1.LastAccessTime ? 1 : -1; });
+            pil.Sort((p1, p2) => { return p2.LastAccessTime.CompareTo(p1.LastAccessTime); });
 
             if (pil.Count > 0)
                 return pil[0];
@@ -245,7 +247,7 @@ namespace JalnoVio
 
         private List<BWPrcInfo> sortProcs()
         {
-            _ctrl.CurrentSession.Procs.Sort((p1, p2) => { return p2.LastAccessTime > p1.LastAccessTime ? 1 : -1; });
+            _ctrl.CurrentSession.Procs.Sort((p1, p2) => { return p2.LastAccessTime.CompareTo(p1.LastAccessTime); });
             return _ctrl.CurrentSession.Procs;
         }
 
@@ -590,7 +592,7 @@ namespace JalnoVio
             if (String.IsNullOrEmpty(subject))
                 url = String.Format("mailto:{0}", receiver);
             else
-                url = String.Format("mailto:{0}?subject={1}", receiver, subject);
+                url = String.Format("mailto:{0}?subject={1}", receiver, Uri.EscapeDataString(subject));
             System.Diagnostics.Process.Start(url);
         }
 
@@ -677,7 +679,8 @@ namespace JalnoVio
 
             tabBarCall(String.Format(s, jsQuote(t.ToString()), jsQuote(name), pi.ProcessHandle, jsQuote(label), closeable ? "true" : "false"));
 
-            _history.push(clonedPrcInfo(pi.ProcessHandle));
+            // A process of no session is kept as it is.
+            _history.push(clonedPrcInfo(pi.ProcessHandle) ?? (BWPrcInfo)pi.Clone());
         
             updateBackButton();
             return true;
@@ -794,6 +797,9 @@ namespace JalnoVio
         /*********/
         public void addToolbarItem(string src, string cls, Object id, string cmd, Object cid, Object tt)
         {
+            // an id that is no integer is quoted
+            if (!Int32.TryParse(Convert.ToString(id), out int ival))
+                id = jsQuote(Convert.ToString(id));
             if (!isCurrentElan() && _currentType == PrcType.classic)
                 toolBarCall(String.Format("addItem({0},{1},{2},{3},{4},{5})", jsQuote(src), jsQuote(cls), id, jsQuote(cmd),
                     jsQuote(Convert.ToString(cid)), jsQuote(Convert.ToString(tt))));
@@ -987,7 +993,7 @@ namespace JalnoVio
 
         public BWPrcInfo clonedPrcInfo(int ph)
         {
-            BWPrcInfo pi = _ctrl.CurrentSession.Procs.Find(pii => pii.ProcessHandle == ph);
+            BWPrcInfo pi = _ctrl.CurrentSession == null ? null : _ctrl.CurrentSession.Procs.Find(pii => pii.ProcessHandle == ph);
             return pi != null ? (BWPrcInfo)pi.Clone() : null;
         }
 
@@ -1218,7 +1224,7 @@ namespace JalnoVio
             string label = map["DisplayName"].ToString();
             if (!String.IsNullOrEmpty(label))
             {
-                addProcessTab(PrcType.bfive, pi, _ctrl.CurrentSession.Procs.Count > 1);
+                addProcessTab(PrcType.bfive, pi, s != null && s.Procs.Count > 1);
 
                 if (s != null)
                    updateCurrent(s.Procs.ToArray());

@@ -31,6 +31,7 @@ namespace JalnoVio
 
 		void prcList_ItemSelectionChanged (object sender, ListViewItemSelectionChangedEventArgs e)
 		{
+			if (!e.IsSelected) return;
 			BWPrcInfo pi = e.Item.Tag as BWPrcInfo;
 			e.Item.ForeColor = Color.Black;
 			if (OnSelectProcess != null) OnSelectProcess (pi);
@@ -76,6 +77,7 @@ namespace JalnoVio
 						il = new ImageList ();
 						_ctrl.LargeImageList = il;
 					}
+					il.Images.RemoveByKey (pi.DspName);
 					il.Images.Add (pi.DspName, img);
 					lvi.ImageKey = pi.DspName;
 				}

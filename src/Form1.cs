@@ -444,7 +444,7 @@ namespace JalnoVio
             // other results keep their meaning.
             if (_useDwm && m.Msg == Win32.WM_NCHITTEST && (int)m.Result == Win32.HTCLIENT)
             {
-                if (isOnGlass(m.LParam.ToInt32()))
+                if (isOnGlass((int)m.LParam.ToInt64()))
                 {
                     m.Result = (IntPtr)Win32.HTCAPTION;
                 }
@@ -1320,7 +1320,10 @@ namespace JalnoVio
                 string screenpath = string.Empty, screensrc = string.Empty;
                 BWLoginPageFactory.verifyPage(ref screenpath, ref screensrc, string.Empty, "screensave", "html", "src");
                 if (string.IsNullOrEmpty(screenpath))
+                {
+                    authWb.Dispose();
                     return;
+                }
                 authWb.Navigate(screenpath);
                 authWb.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(delegate(object o, WebBrowserDocumentCompletedEventArgs e)
                 {
@@ -1583,15 +1586,15 @@ namespace JalnoVio
                 slr.Image = logo;
                 _tabStrip.ResumeLayout(false);
             }
-            // Layout runs only when the logo size changes or a logo appears or disappears. If
-            // _tabStrip is null here, PerformLayout throws.
+            // Layout runs only when the logo size changes or a logo appears or disappears.
             bool resize = (_logo == null || logo == null) || _logo.Size != logo.Size;
             _logo = logo;
             _isTransparentLogo = BWUIUtils.isTransparentImage(logo);
             if (resize)
             {
                 raftingContainer.TopToolStripPanel.PerformLayout();
-                _tabStrip.PerformLayout();
+                if (_tabStrip != null)
+                    _tabStrip.PerformLayout();
             }
         }
 
@@ -1678,6 +1681,7 @@ namespace JalnoVio
 
             _loginPage = BWLoginPageFactory.createPage(_uiCtrl, false);
             Control c = _loginPage.createPane();
+            c.Disposed += new EventHandler(loginPageDisposed);
             c.Dock = DockStyle.Fill;
             pContent.Controls.Clear();
             pContent.Controls.Add(c);
@@ -1743,7 +1747,7 @@ namespace JalnoVio
         /// <summary>
         /// Sessions are handled from last to first on a copy of the list, because a logout changes
         /// the live list. If the server stays busy, Cancel shuts down without logging out, and
-        /// Retry does nothing.
+        /// Retry runs the exit again.
         /// </summary>
         public void syscmd_exit()
         {
@@ -1766,6 +1770,8 @@ namespace JalnoVio
                             {
                                 _uiCtrl.shutdown();
                             }
+                            else
+                                syscmd_exit();
                         }
                         else
                         {

@@ -1,3 +1,4 @@
+using BWSmartClientCore;
 using CefSharp;
 using System;
 using System.Diagnostics;
@@ -26,8 +27,9 @@ namespace JalnoVio
                 }
                 Process.Start(msg);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                BWLog.error("mailto: " + request.Url, ex);
             }
             return CefReturnValue.Cancel;
         }

@@ -143,8 +143,14 @@ namespace JalnoVio.Tests
             Assert.Equal(-1, scLogin(f, "demo"));
             Assert.Equal("error Der Applikations-Server startet noch, bitte erneut versuchen", f.Seen.Last());
             Assert.False(f.Ctrl.exitRequest(0, ""));
+            // A modal dialog before the browser is there.
+            f.Ctrl.openDialog(new BWDialog("d1", "Dialog", new Panel()) { modal = true }, new Size(200, 100), null, null);
+            f.Ctrl.DlgContainer.closeDialog("d1");
             f.Ctrl.initLogin();
             Assert.True(Ui.waitFor(() => f.Seen.Last() == "idle"));
+            // An autoload user starts the server itself, after initLogin's start too, and logs in.
+            Assert.Equal(0, scLogin(f, "autoload-x"));
+            Assert.True(Ui.waitFor(() => f.saw("login UNKNOWN_USER")));
             Assert.Equal(-1, scLogin(f, "demo", "000000"));
             Assert.True(f.saw("login PREAUTH_BAD_MFA_CODE") && f.saw("error Ungültiger Authorisierungs-Code"));
             Assert.Equal(-1, scLogin(f, "fail500"));
@@ -204,6 +210,8 @@ namespace JalnoVio.Tests
 
             vip(sc, "SwitchToClassic", "Handle", 50, "Blank", false, "Display", "Kunden", "ClassicHandle", 7);
             Assert.True(logged(s, "selectProcess", "7") && f.Scripts.Contains("TabBar.updateSubProcess(50, 7)"));
+            sc.addToolbarItem("a.png", "c", "tbX", "cmd", 1, "tip");
+            Assert.Contains("ToolBar.addItem(\"a.png\",\"c\",\"tbX\",\"cmd\",\"1\",\"tip\")", f.Scripts);
             vip(sc, "ExecClassicCmd", "Name", "print", "Args", new object[] { "x" }, "Pid", 50);
             Assert.True(logged(s, "print", "50", "x"));
             vip(sc, "GoHome");
@@ -235,6 +243,9 @@ namespace JalnoVio.Tests
 
             vip(sc, "CloseSessions");
             Assert.True(logged(s, "logout", "RELOGIN") && f.Scripts.Contains("Hybrid.logout()"));
+            Assert.True(Ui.waitFor(() => f.Ctrl.CurrentSession == null));
+            vip(sc, "ProcessCreated", "Handle", 51, "Name", "web.L", "DisplayName", "Lager", "MasterHandle", -1);
+            Assert.Contains("TabBar.addProcessItem(\"bfive\", \"web.L\", 51, \"Lager\", false)", f.Scripts);
             close(f);
         }
 

@@ -32,6 +32,12 @@ namespace JalnoVio.Tests
 
         string status(string name) { return Ui.find<StatusStrip>(_f, "statusStrip1").Items[name].Text; }
 
+        ListView procList()
+        {
+            return Ui.find<ToolStripContainer>(_f, "raftingContainer").LeftToolStripPanel.Controls.Cast<Control>()
+                .Select(c => ((ToolStrip)c).Items.OfType<ToolStripControlHost>().First().Control).OfType<ListView>().First();
+        }
+
         // Waits for the session's start event too: only then does the window take up its errors.
         void login(string user = "demo", string passwd = "demo")
         {
@@ -97,8 +103,7 @@ namespace JalnoVio.Tests
             _f.syscmd_startProcess("Auftrag");
             _f.syscmd_startProcess("Kunde");
             ToolStripMenuItem procs = (ToolStripMenuItem)Ui.item(_f, "menuStrip1", "procs");
-            ListView list = Ui.find<ToolStripContainer>(_f, "raftingContainer").LeftToolStripPanel.Controls.Cast<Control>()
-                .Select(c => ((ToolStrip)c).Items.OfType<ToolStripControlHost>().First().Control).OfType<ListView>().First();
+            ListView list = procList();
             Assert.True(Ui.waitFor(() => procs.Text == "Prozesse(2)" && list.Items.Count == 2));
             Assert.True(Ui.waitFor(() => ((ToolStripMenuItem)procs.DropDownItems[1]).Checked && !((ToolStripMenuItem)procs.DropDownItems[0]).Checked));
             Assert.Equal("Prozess [Kunde 2] abbrechen / beenden", Ui.item(_f, "toolStrip1", "tbCancel").ToolTipText);
@@ -133,11 +138,14 @@ namespace JalnoVio.Tests
         {
             login();
             BWSession s = Ctrl.CurrentSession;
-            _f.triggerEvent("processStarted", new Hashtable { { "GSID", s.GlobalID }, { "Handle", 7 }, { "Name", "Fremd" }, { "DisplayName", "Fremd 7" }, { "Current", true } });
+            // Its name is that of an image in res/, shown in the process list.
+            _f.triggerEvent("processStarted", new Hashtable { { "GSID", s.GlobalID }, { "Handle", 7 }, { "Name", "Logo" }, { "DisplayName", "Fremd 7" }, { "Current", true } });
             Assert.Equal("Fremd 7", s.getProcess(7).DspName);
             Assert.Equal("Prozesse(1)", Ui.item(_f, "menuStrip1", "procs").Text);
-            _f.triggerEvent("processUpdated", new Hashtable { { "GSID", s.GlobalID }, { "Handle", 7 }, { "DisplayName", "Fremd neu" }, { "Current", true } });
+            _f.triggerEvent("processUpdated", new Hashtable { { "GSID", s.GlobalID }, { "Handle", 7 }, { "Name", "Logo" }, { "DisplayName", "Fremd neu" }, { "Current", true } });
+            _f.triggerEvent("processUpdated", new Hashtable { { "GSID", s.GlobalID }, { "Handle", 7 }, { "Name", "Logo" }, { "DisplayName", "Fremd neu" }, { "Current", true } });
             Assert.Equal("Fremd neu", s.getProcess(7).DspName);
+            Assert.Equal(new[] { "Fremd 7", "Fremd neu" }, procList().LargeImageList.Images.Keys.Cast<string>());
             _f.triggerEvent("processFinished", new Hashtable { { "GSID", s.GlobalID }, { "Handle", 7 } });
             Assert.Null(s.getProcess(7));
             Assert.Equal("Prozesse(0)", Ui.item(_f, "menuStrip1", "procs").Text);
@@ -159,6 +167,8 @@ namespace JalnoVio.Tests
             try
             {
                 login();
+                // The new login page went with the session's start.
+                Assert.Null(_f.LoginPage);
                 int first = Ctrl.CurrentSession.SessionID;
                 _f.updateUserData("demo", "demo", true, true);
                 Assert.True(Ui.waitFor(() => Ctrl.CurrentSession != null && Ctrl.CurrentSession.SessionID != first && status("siComState") == "Online"));

@@ -78,6 +78,11 @@ namespace JalnoVio.Tests
             Assert.Equal(BWLAF.getDefaultDlgBounds(), f.Bounds);
             Assert.Equal(BWLAF.getDlgVersion(), BWXmlAppSettings.Default.getViewVersion());
             f.Dispose();
+
+            // A tab logo without a tab strip.
+            BWLAF.Default.setValue(true, "dialog", "tablogo", "visible");
+            try { Ui.show<Form1>().Dispose(); }
+            finally { BWLAF.Default.setValue(false, "dialog", "tablogo", "visible"); }
         }
 
         [Fact]
