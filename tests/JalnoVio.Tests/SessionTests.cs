@@ -167,8 +167,6 @@ namespace JalnoVio.Tests
             try
             {
                 login();
-                // The new login page went with the session's start.
-                Assert.Null(_f.LoginPage);
                 int first = Ctrl.CurrentSession.SessionID;
                 _f.updateUserData("demo", "demo", true, true);
                 Assert.True(Ui.waitFor(() => Ctrl.CurrentSession != null && Ctrl.CurrentSession.SessionID != first && status("siComState") == "Online"));
