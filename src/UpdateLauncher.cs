@@ -139,8 +139,9 @@ namespace JalnoVio
                     MessageBox.Show("Fehler beim Starten des Update-Prozesses: " + _prcUpdater, "Online-Update nicht möglich",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);                    
                     // Without a supporturl no page is opened.
-                    if (!String.IsNullOrEmpty(StartParams.getParam(StartParams.ParamKey.supporturl, "")))
-                        Process.Start(StartParams.getParam(StartParams.ParamKey.supporturl, ""));
+                    var supportUrl = StartParams.getParam(StartParams.ParamKey.supporturl, "");
+                    if (!String.IsNullOrEmpty(supportUrl))
+                        Process.Start(supportUrl);
                 }
                 return true;
             }

@@ -139,8 +139,9 @@ namespace JalnoVio {
                 // hier einfach mal ignorieren - dann geht's eben ohne Update weiter
                 catch (Exception) {
                     MessageBox.Show("Fehler beim Starten des Update-Prozesses: " + PrcUpdater, "Online-Update nicht möglich", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                    if (!String.IsNullOrEmpty(StartParams.getParam(StartParams.ParamKey.supporturl, "")))
-                        Process.Start(StartParams.getParam(StartParams.ParamKey.supporturl, ""));
+                    String supportUrl = StartParams.getParam(StartParams.ParamKey.supporturl, "");
+                    if (!String.IsNullOrEmpty(supportUrl))
+                        Process.Start(supportUrl);
                 }
                 return true; // wir haben einen Patcher - egal was dieser zurückgeliefert hat
             }
