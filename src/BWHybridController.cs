@@ -832,10 +832,10 @@ namespace JalnoVio
             settings.EnablePrintPreview();
             settings.CachePath = BWConfig.CefSharpDir;
 
-            settings.RegisterScheme(new CefCustomScheme { SchemeName = "bkg", SchemeHandlerFactory = new BackgroundSchemeHandlerFactory() });
-            settings.RegisterScheme(new CefCustomScheme { SchemeName = "res", SchemeHandlerFactory = new ResourceSchemeHandlerFactory() });
-            settings.RegisterScheme(new CefCustomScheme { SchemeName = "mailto", SchemeHandlerFactory = new MailtoSchemeHandlerFactory() });
-            settings.RegisterScheme(new CefCustomScheme { SchemeName = "sysbrowser", SchemeHandlerFactory = new ExternalBrowserSchemeHandlerFactory() });
+            settings.RegisterScheme(new CefCustomScheme { SchemeName = BackgroundSchemeHandlerFactory.SchemeName, SchemeHandlerFactory = new BackgroundSchemeHandlerFactory() });
+            settings.RegisterScheme(new CefCustomScheme { SchemeName = ResourceSchemeHandlerFactory.SchemeName, SchemeHandlerFactory = new ResourceSchemeHandlerFactory() });
+            settings.RegisterScheme(new CefCustomScheme { SchemeName = MailtoSchemeHandlerFactory.SchemeName, SchemeHandlerFactory = new MailtoSchemeHandlerFactory() });
+            settings.RegisterScheme(new CefCustomScheme { SchemeName = ExternalBrowserSchemeHandlerFactory.SchemeName, SchemeHandlerFactory = new ExternalBrowserSchemeHandlerFactory() });
             return settings;
         }
 
@@ -1009,7 +1009,7 @@ namespace JalnoVio
 
                 if (tl.Result != null)
                 {
-                    if (tl.Result.ErrorCode == CefErrorCode.None && tl.Result.HttpStatusCode == 200)
+                    if (tl.Result.ErrorCode == CefErrorCode.None && tl.Result.HttpStatusCode == (int)HttpStatusCode.OK)
                     {
                         logInitCycle("VipWeb fertig geladen");
                         return wb;
@@ -1186,7 +1186,7 @@ namespace JalnoVio
 
             switch (e.HttpStatusCode)
             {
-                case 200:
+                case (int)HttpStatusCode.OK:
                     b5Login();
                     break;
                 default:

@@ -10,7 +10,7 @@ namespace JalnoVio
         {
             bool processed = false;
             isKeyboardShortcut = false;
-            if (windowsKeyCode == 9) // Control TAB key ignored - Focus is not moved to the next control.
+            if (windowsKeyCode == (int)Keys.Tab) // Control TAB key ignored - Focus is not moved to the next control.
                 return processed;
 
             var control = browserControl as Control;
@@ -85,7 +85,7 @@ namespace JalnoVio
             Console.WriteLine(string.Format("OnKeyEvent: KeyType: {0} 0x{1:X} Modifiers: {2}", type, windowsKeyCode, modifiers));
             switch (windowsKeyCode)
             {
-                case 0x46: // CTRL + F
+                case (int)Keys.F: // CTRL + F
                     {
                         // Only act on key up events to avoid having to handle repeated KeyDown
                         // messages while the button is depressed.

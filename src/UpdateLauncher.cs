@@ -111,7 +111,7 @@ namespace JalnoVio
                     catch (Exception) { }
                     // Exit code 13 starts a second, "/a" run flagged with -updlaunched=true. Any
                     // other code returns true and the app keeps running.
-                    if (p.ExitCode == 13)
+                    if (p.ExitCode == (int)UpdaterExitCode.InfoUpdateAvailable)
                     {
                         p.Dispose();
                         pi = new ProcessStartInfo(_prcUpdater);
