@@ -129,7 +129,7 @@ namespace JalnoVio
 			}
 
 			HtmlElement elem;
-			bool addGrp, physOffline;
+			bool addGrp, physOnline;
 			if (tryGetElem ("id_title", out elem)) {
 				string t = BWLAF.Default.getValue (string.Empty, "welcome", "title");
 				if (!String.IsNullOrEmpty (t)) elem.InnerText = t;
@@ -159,7 +159,7 @@ namespace JalnoVio
 				elem.DoubleClick += elem_DoubleClick;
 			}
 			addGrp = false;
-			physOffline = "online".Equals (BWConfig.Com.getValue ("offline", "conmode"));
+			physOnline = "online".Equals (BWConfig.Com.getValue ("offline", "conmode"));
 			if (tryGetElem ("online", out elem)) {
 				BWLogin.ChoiceArrayItem c = Array.Find (BWLogin.getHosts (),
 				                                (BWLogin.ChoiceArrayItem ci) => {
@@ -170,7 +170,7 @@ namespace JalnoVio
 					elem.SetAttribute ("value", c.Value);
 					elem.SetAttribute ("display", c.DisplayName);
 				}
-				if (physOffline) {
+				if (physOnline) {
 					elem.SetAttribute ("checked", "checked");
 				}
 			}
@@ -184,7 +184,7 @@ namespace JalnoVio
 					elem.SetAttribute ("value", o.Value);
 					elem.SetAttribute ("display", o.DisplayName);
 				}
-				if (!physOffline) {
+				if (!physOnline) {
 					elem.SetAttribute ("checked", "checked");
 				}
 			}
@@ -315,13 +315,13 @@ namespace JalnoVio
 				passw = BWUser.Config.getValue (string.Empty, "defpassword");
 			if (tryGetElem ("id_mfasec", out elem))
 				msg = elem.GetAttribute ("value");
-			bool physOffline = false;
+			bool modeChosen = false;
 			if (tryGetElem ("online", out elem)) {
 				bool phyOnline = bool.Parse (elem.GetAttribute ("checked"));
 				if (phyOnline) {
 					srvn = elem.GetAttribute ("value");
 					if (!String.IsNullOrEmpty (srvn)) {
-						physOffline = true;
+						modeChosen = true;
 						BWVars.BaseUrl = srvn;
 						BWConfig.Com.setValue (elem.GetAttribute ("display"), "conmodelabel");
 						BWConfig.Com.setValue ("online", "conmode");
@@ -333,7 +333,7 @@ namespace JalnoVio
 				if (phyOffline) {
 					srvn = elem.GetAttribute ("value");
 					if (!String.IsNullOrEmpty (srvn)) {
-						physOffline = true;
+						modeChosen = true;
 						BWVars.BaseUrl = srvn;
 						BWConfig.Com.setValue (elem.GetAttribute ("display"), "conmodelabel");
 						BWConfig.Com.setValue ("offline", "conmode");
@@ -341,7 +341,7 @@ namespace JalnoVio
 				}
 			}
 			if (tryGetElem ("id_server", out elem)) {
-				if (!physOffline) {
+				if (!modeChosen) {
 				if (BWSysUtils.equalsIgnoreCase(elem.TagName, "select")) {
 					for (int i = 0; i<elem.Children.Count; i++) {
 						if (bool.Parse (elem.Children [i].GetAttribute ("selected"))) {

@@ -39,7 +39,7 @@ namespace JalnoVio
         /// </summary>
         static private int APPS_START_TIMEOUT_SECS = int.Parse(StartParams.getParam(StartParams.ParamKey.appstimeout, "600"));
 
-        Dictionary<string, string> _gd = new Dictionary<string, string>();
+        Dictionary<string, string> _loginData = new Dictionary<string, string>();
 
         internal PipeClient _pipeClient;
 
@@ -74,8 +74,8 @@ namespace JalnoVio
 		{
             View = view;
             Form mf = view.FindForm();
-            mf.FormClosing += new FormClosingEventHandler( ff_FormClosing );
-            mf.FormClosed += new FormClosedEventHandler( ff_FormClosed );
+            mf.FormClosing += new FormClosingEventHandler( mainForm_FormClosing );
+            mf.FormClosed += new FormClosedEventHandler( mainForm_FormClosed );
 
             IsNetworkAvailable = WinInet.CheckInternetConnection();
         }
@@ -329,13 +329,13 @@ namespace JalnoVio
                                             {
                                                 logTime("end sc");
                                                 // Dictionary.Add throws on duplicate keys; scLogin
-                                                // clears _gd before this path runs.
-                                                _gd.Add("usr", user);
-                                                _gd.Add("pwd", passwd);
-                                                _gd.Add("pid3x", s.SessionID.ToString());
-                                                _gd.Add("sessionCookie", s.getResourceParam("sessionCookie", ""));
-                                                _gd.Add("urlVipWeb", WEB_APP_SERVER);
-                                                _gd.Add("txShellPrc", "biss.wise.sync.HybridSyncStarter");
+                                                // clears _loginData before this path runs.
+                                                _loginData.Add("usr", user);
+                                                _loginData.Add("pwd", passwd);
+                                                _loginData.Add("pid3x", s.SessionID.ToString());
+                                                _loginData.Add("sessionCookie", s.getResourceParam("sessionCookie", ""));
+                                                _loginData.Add("urlVipWeb", WEB_APP_SERVER);
+                                                _loginData.Add("txShellPrc", "biss.wise.sync.HybridSyncStarter");
                                                 mapContentContainer(s);
                                             }
                                         });
@@ -421,8 +421,8 @@ namespace JalnoVio
                                 case AppServerState.WEB_RUNNING:
                                     // Relies on credentials stored by an earlier successful login;
                                     // without them this indexer throws KeyNotFoundException.
-                                    String usr = _gd["usr"];
-                                    String pwd = _gd["pwd"];
+                                    String usr = _loginData["usr"];
+                                    String pwd = _loginData["pwd"];
 
                                     if (!isOffline() && StartParams.getBoolParam(StartParams.ParamKey.performupdate, false))
                                     {
@@ -444,9 +444,9 @@ namespace JalnoVio
                                                 {
                                                     if (s != null)
                                                     {
-                                                        _gd["pid3x"] = s.SessionID.ToString();
-                                                        _gd["sessionCookie"] = s.getResourceParam("sessionCookie", "");
-                                                        _gd["urlVipWeb"] = uri;
+                                                        _loginData["pid3x"] = s.SessionID.ToString();
+                                                        _loginData["sessionCookie"] = s.getResourceParam("sessionCookie", "");
+                                                        _loginData["urlVipWeb"] = uri;
 
                                                         cefLoadAndThen( uri, (sres1) =>
                                                         {
@@ -478,7 +478,7 @@ namespace JalnoVio
         {
             // Clears data from any earlier session so the Add calls in the callbacks do not hit
             // duplicate keys.
-            _gd.Clear();
+            _loginData.Clear();
 
             // autoload scenarios
             const string autoload = "autoload-";
@@ -551,15 +551,15 @@ namespace JalnoVio
 
                             if (s != null)
                             {
-                                this._gd.Add("usr", user);
-                                this._gd.Add("pwd", passwd);
-                                this._gd.Add("pid3x", s.SessionID.ToString() );
-                                this._gd.Add("sessionCookie", s.getResourceParam("sessionCookie", ""));
-                                this._gd.Add("por", clientID);
+                                this._loginData.Add("usr", user);
+                                this._loginData.Add("pwd", passwd);
+                                this._loginData.Add("pid3x", s.SessionID.ToString() );
+                                this._loginData.Add("sessionCookie", s.getResourceParam("sessionCookie", ""));
+                                this._loginData.Add("por", clientID);
 
                                 // The launch address follows the current connection mode at the
                                 // moment the session is created.
-                                this._gd.Add("urlVipWeb", isOffline() ? WEB_APP_SERVER_OFFLINE : WEB_APP_SERVER );
+                                this._loginData.Add("urlVipWeb", isOffline() ? WEB_APP_SERVER_OFFLINE : WEB_APP_SERVER );
 
                                 mapContentContainer(s);
                             }
@@ -769,7 +769,7 @@ namespace JalnoVio
 
                             // Throws FormatException if the header is not an integer; that
                             // exception is not a WebException and leaves this method uncaught.
-                            int idds = int.Parse(delay);
+                            int secondsLeft = int.Parse(delay);
 
                             // System.Timers.Timer raises Elapsed on a thread-pool thread, so every
                             // UI update inside the handler goes through uiOp.
@@ -782,10 +782,10 @@ namespace JalnoVio
                                 // The countdown is captured by the closure and decremented on each
                                 // tick; with delay "3" the ticks show 2, 1, 0 and the fourth tick
                                 // stops the timer and clears the busy state.
-                                if( idds-- > 0)
+                                if( secondsLeft-- > 0)
                                 {
                                     Console.WriteLine( Msg.BAD_CREDENTIALS );
-                                    BWSysUtils.uiOp(View, () => { UIController.setBusy("(Wartezeit: " + idds + " sec)" ); } );
+                                    BWSysUtils.uiOp(View, () => { UIController.setBusy("(Wartezeit: " + secondsLeft + " sec)" ); } );
                                 }
                                 else
                                 {
@@ -946,9 +946,9 @@ namespace JalnoVio
                 throw new Exception("CefBrowser: init error");
             }
 
-            // Requires a urlVipWeb entry in _gd, which the login callbacks add before
+            // Requires a urlVipWeb entry in _loginData, which the login callbacks add before
             // mapContentContainer runs.
-            String launchUrl = _gd["urlVipWeb"];
+            String launchUrl = _loginData["urlVipWeb"];
 
             logInitCycle("VipWeb wird geladen...");
 
@@ -1071,9 +1071,9 @@ namespace JalnoVio
                 else
                 {
                     Browser = tb.Result;
-                    if (_gd.ContainsKey("txShellPrc"))
+                    if (_loginData.ContainsKey("txShellPrc"))
                     {
-                        Scripter.TxShellPrc = _gd["txShellPrc"];
+                        Scripter.TxShellPrc = _loginData["txShellPrc"];
                     }
                     b5Login();
                 }
@@ -1088,7 +1088,7 @@ namespace JalnoVio
             CefConsoleLogger.Default.log(e);
         }
 
-        private void ff_FormClosing(object sender, FormClosingEventArgs e)
+        private void mainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Sets the page's closegrant flag without waiting for it, so the form closes without a
             // page-side block.
@@ -1098,7 +1098,7 @@ namespace JalnoVio
             }
         }
 
-        private void ff_FormClosed(object sender, FormClosedEventArgs e)
+        private void mainForm_FormClosed(object sender, FormClosedEventArgs e)
         {
             // Cef must be shut down on the UI thread and only after it was initialised.
             if (Cef.IsInitialized == true)
@@ -1143,19 +1143,19 @@ namespace JalnoVio
 
             Dictionary<String, String> props = new Dictionary<string, string>();
 
-            props.Add("pid3x", _gd["pid3x"]);
-            props.Add("sessionCookie", _gd["sessionCookie"]);
+            props.Add("pid3x", _loginData["pid3x"]);
+            props.Add("sessionCookie", _loginData["sessionCookie"]);
 
             String por;
             // The "por" entry exists only on the normal login path, so only that path uses the
             // mag_tr session mode.
-            if (_gd.ContainsKey("por"))
+            if (_loginData.ContainsKey("por"))
             {
-                por = _gd["por"];
+                por = _loginData["por"];
                 props.Add("sdmode", "mag_tr" );
-                Scripter.b5Login(_gd["usr"], _gd["pwd"], _gd["pid3x"], por, props);
+                Scripter.b5Login(_loginData["usr"], _loginData["pwd"], _loginData["pid3x"], por, props);
             }
-            else Scripter.b5Login(_gd["usr"], _gd["pwd"], _gd["pid3x"], null, props);
+            else Scripter.b5Login(_loginData["usr"], _loginData["pwd"], _loginData["pid3x"], null, props);
 
             logTime("vip web logged in");
 

@@ -32,7 +32,7 @@ namespace JalnoVio
         public String TxShellPrc { get; set; }
         private PrcType _currentType = PrcType.bfive;
         private BWHybridHistory _history = new BWHybridHistory();
-        private bool dts = false;
+        private bool _devToolsShown = false;
         private static object _vpLocker = new object();
         private int _snapCount = 0;
 
@@ -271,11 +271,11 @@ namespace JalnoVio
 
         public void toggleDevTools()
         {
-            if (dts)
+            if (_devToolsShown)
                 _wb.CloseDevTools();
             else
                 _wb.ShowDevTools();
-            dts = !dts;
+            _devToolsShown = !_devToolsShown;
         }
 
         public void toggleClientConsole()

@@ -1861,7 +1861,7 @@ namespace JalnoVio
         public void syscmd_helpClient()
         {
             if (!BWAboutClient.showCustomInfo(this))
-                Splash2.showAbout(this);
+                AboutBox.showAbout(this);
         }
 
         public void syscmd_showVersion()

@@ -14,8 +14,8 @@ namespace JalnoVio {
             // The updater runs only outside network deployment, only when upgrguid is given and
             // only in non-hybrid mode.
             if ( !BWRuntime.IsNetworkDeployed ) {
-                var sUpdLnchd = StartParams.getParam(StartParams.ParamKey.upgrguid, "");
-                if (!string.IsNullOrEmpty(sUpdLnchd)) {
+                var upgrGuid = StartParams.getParam(StartParams.ParamKey.upgrguid, "");
+                if (!string.IsNullOrEmpty(upgrGuid)) {
                     if ( !BWRuntime.IsHybrid ) { 
                         if ( UpdateLauncherFactory.DefaultLauncher.IsUpdaterAvailable() ) {
                             UpdateLauncherFactory.DefaultLauncher.StartUpdate(null, null);

@@ -6,7 +6,7 @@ namespace JalnoVio
     /// <summary>
     /// The about box of the client.
     /// </summary>
-    public static class Splash2
+    public static class AboutBox
     {
         public static void showAbout(IWin32Window owner)
         {
