@@ -345,7 +345,7 @@ namespace JalnoVio
 				if (BWSysUtils.equalsIgnoreCase(elem.TagName, "select")) {
 					for (int i = 0; i<elem.Children.Count; i++) {
 						if (bool.Parse (elem.Children [i].GetAttribute ("selected"))) {
-							BWLogin.ChoiceArrayItem s = (BWLogin.ChoiceArrayItem)BWLogin.getHosts ().GetValue (i);
+							BWLogin.ChoiceArrayItem s = BWLogin.getHosts () [i];
 							srvn = s.Value;
 							BWVars.BaseUrl = srvn;
 							BWConfig.Com.setValue (s.Mode, "conmode");
@@ -439,7 +439,7 @@ namespace JalnoVio
 			if (tryGetElem ("id_server", out elem)) {
 				for (int i = 0; i<elem.Children.Count; i++) {
 					if (bool.Parse (elem.Children [i].GetAttribute ("selected"))) {
-						srvn = ((BWLogin.ChoiceArrayItem)BWLogin.getHosts ().GetValue (i)).Value;
+						srvn = BWLogin.getHosts () [i].Value;
 						break;
 					}
 				}

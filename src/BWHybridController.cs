@@ -108,7 +108,7 @@ namespace JalnoVio
                 return;
             }
 
-            bool ok = startAppServer( (sst) =>
+            startAppServer( (sst) =>
             {
                 switch (sst)
                 {
@@ -230,7 +230,7 @@ namespace JalnoVio
                         }
                         Console.WriteLine(pm);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                 });
@@ -290,7 +290,7 @@ namespace JalnoVio
         {
             // Ends a start that initLogin made, so that the callbacks of this one run.
             resetAppService();
-            bool ok = startAppServer((sst) =>
+            startAppServer((sst) =>
                 {
                     switch (sst)
                     {
@@ -361,15 +361,13 @@ namespace JalnoVio
             // after that script call completes.
             cefCloseGrantAndThen( (res) =>
             {
-                Task<LoadUrlAsyncResponse> res1 = Browser.LoadUrlAsync(uri);
-                res1.ContinueWith(a);
+                Browser.LoadUrlAsync(uri).ContinueWith(a);
             });
         }
 
         void cefCloseGrantAndThen( Action<Task<JavascriptResponse>> a )
         {
-            var res = Browser.GetMainFrame().EvaluateScriptAsync("window['closegrant']=true");
-            res.ContinueWith(a);
+            Browser.GetMainFrame().EvaluateScriptAsync("window['closegrant']=true").ContinueWith(a);
         }
 
         public void switchToMode( String mode )
@@ -588,8 +586,7 @@ namespace JalnoVio
             }
 
             // Database updates always go to the offline server address, even in online mode.
-            String uri = WEB_APP_SERVER_OFFLINE;
-            Uri updUri = new Uri(uri);
+            Uri updUri = new Uri(WEB_APP_SERVER_OFFLINE);
 
             // The user name is appended to the query string without escaping.
             updUri = new Uri(updUri, "update?usr=" + user);
@@ -606,7 +603,7 @@ namespace JalnoVio
                     {
                         dbgLog("=== Post update request...\r\n");
                         
-                        String res = wc.UploadString(updUri, "POST", "");
+                        wc.UploadString(updUri, "POST", "");
                         dbgLog("=== POST string uploaded...\r\n");
 
                         var v = wc.ResponseHeaders.Get("upd-progress");
@@ -665,10 +662,9 @@ namespace JalnoVio
                 BWNetUtils.applyCookies(wc, vipWebUri.AbsoluteUri, this.MainSession);
                 try
                 {
-                    String ret = wc.DownloadString(vipWebUri);
-                    return ret;
+                    return wc.DownloadString(vipWebUri);
                 }
-                catch (WebException ex )
+                catch (WebException)
                 {
                 }
             }
@@ -681,7 +677,6 @@ namespace JalnoVio
             Uri vipWebUri = new Uri(uri);
 
             vipWebUri = new Uri(vipWebUri, "authcheck");
-            String path = vipWebUri.ToString();
 
             Dictionary<String, String> fields = new Dictionary<String, String>();
             fields.Add("usr", usr);
@@ -700,9 +695,9 @@ namespace JalnoVio
 
                 try
                 {
-                    String res = wc.UploadString(vipWebUri, "POST", json);
+                    wc.UploadString(vipWebUri, "POST", json);
 
-                    String group = wc.ResponseHeaders["updrgroup"] as String;
+                    String group = wc.ResponseHeaders["updrgroup"];
 
                     // A missing updrgroup header stores an empty string rather than leaving an
                     // earlier group in place.
@@ -1146,14 +1141,12 @@ namespace JalnoVio
             props.Add("pid3x", _loginData["pid3x"]);
             props.Add("sessionCookie", _loginData["sessionCookie"]);
 
-            String por;
             // The "por" entry exists only on the normal login path, so only that path uses the
             // mag_tr session mode.
             if (_loginData.ContainsKey("por"))
             {
-                por = _loginData["por"];
                 props.Add("sdmode", "mag_tr" );
-                Scripter.b5Login(_loginData["usr"], _loginData["pwd"], _loginData["pid3x"], por, props);
+                Scripter.b5Login(_loginData["usr"], _loginData["pwd"], _loginData["pid3x"], _loginData["por"], props);
             }
             else Scripter.b5Login(_loginData["usr"], _loginData["pwd"], _loginData["pid3x"], null, props);
 
@@ -1193,7 +1186,7 @@ namespace JalnoVio
                     BWSysUtils.uiOp(View, () =>
                    {
                        String msg = String.Format("Der VIPWeb-Server ist nicht erreichbar (code {0})", e.HttpStatusCode);
-                       DialogResult res = BWMessageBox.Show(View, BWMessageBoxType.ERROR, "Verbindungsfehler", msg, DialogResult.OK);
+                       BWMessageBox.Show(View, BWMessageBoxType.ERROR, "Verbindungsfehler", msg, DialogResult.OK);
                        UIController.setProcError("VIPWeb-Server nicht erreichbar");
                    });
                     break;

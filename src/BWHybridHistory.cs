@@ -10,15 +10,14 @@ namespace JalnoVio
         public BWHybridHistory() { }
         public void push(BWPrcInfo pi)
         {
-            historyStack.Add((BWPrcInfo)pi);
+            historyStack.Add(pi);
         }
         public BWPrcInfo pop()
         {
             if (historyStack.Count > 1)
             {
                 historyStack.RemoveAt(historyStack.Count - 1);
-                BWPrcInfo pi = historyStack[historyStack.Count - 1];
-                return pi;
+                return historyStack[historyStack.Count - 1];
             }
             return null;
         }

@@ -1,4 +1,3 @@
-using JalnoVio;
 using BWSmartClientCore;
 using CefSharp;
 using CefSharp.WinForms;
@@ -18,7 +17,7 @@ namespace JalnoVio
     public partial class BWHybridScripter
     {
         /***************/
-        /* CONSTructOR */
+        /* CONSTRUCTOR */
         /***************/
 
         private ChromiumWebBrowser _wb;
@@ -69,8 +68,7 @@ namespace JalnoVio
             if (!_wb.IsBrowserInitialized)
                 return false;
 
-            Task<CefSharp.JavascriptResponse> t = evalAsync(s);
-            t.ContinueWith(res =>
+            evalAsync(s).ContinueWith(res =>
             {
                 if (res.Result.Success)
                     m?.Invoke(res.Result.Result);
@@ -95,8 +93,7 @@ namespace JalnoVio
 
         public void execScriptSync(string s)
         {
-            Task<CefSharp.JavascriptResponse> t = evalAsync(s);
-            t.Wait(1000);
+            evalAsync(s).Wait(1000);
         }
 
         public void hybridCall(string s)
@@ -345,8 +342,7 @@ namespace JalnoVio
                 sessionCall($"startPrc({jsQuote(pi.PrcName)})");
             }
 
-            PrcType type = new PrcType();
-            if (Enum.TryParse<PrcType>(pi.SubContext, out type))
+            if (Enum.TryParse<PrcType>(pi.SubContext, out PrcType type))
             {
                 switch (type)
                 {
@@ -798,7 +794,7 @@ namespace JalnoVio
         public void addToolbarItem(string src, string cls, Object id, string cmd, Object cid, Object tt)
         {
             // an id that is no integer is quoted
-            if (!Int32.TryParse(Convert.ToString(id), out int ival))
+            if (!Int32.TryParse(Convert.ToString(id), out _))
                 id = jsQuote(Convert.ToString(id));
             if (!isCurrentElan() && _currentType == PrcType.classic)
                 toolBarCall(String.Format("addItem({0},{1},{2},{3},{4},{5})", jsQuote(src), jsQuote(cls), id, jsQuote(cmd),
@@ -807,8 +803,8 @@ namespace JalnoVio
 
         public void updateToolbarItem(Object id, TbiState s)
         {
-            // integer id? -> quote!
-            if (!Int32.TryParse(id.ToString(), out int ival))
+            // an id that is no integer is quoted
+            if (!Int32.TryParse(id.ToString(), out _))
                 id = jsQuote(id.ToString());
 
             string script = "updateItem({0},'{1}',{2})";
@@ -1025,8 +1021,7 @@ namespace JalnoVio
             try
             {
                 var reply = new System.Net.NetworkInformation.Ping().Send(StartParams.getParam(StartParams.ParamKey.pinghost, "8.8.8.8"));
-                bool success = reply.Status == System.Net.NetworkInformation.IPStatus.Success;
-                return success;
+                return reply.Status == System.Net.NetworkInformation.IPStatus.Success;
             }
             catch (System.Net.NetworkInformation.PingException)
             {
@@ -1152,8 +1147,7 @@ namespace JalnoVio
 
             if (state && map.ContainsKey("Cbx"))
             {
-                object cbx = map["Cbx"];
-                _fsCb = cbx;
+                _fsCb = map["Cbx"];
             }
 
             requestFullScreen(state);

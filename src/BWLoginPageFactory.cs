@@ -38,8 +38,8 @@ namespace JalnoVio
         public static BWLoginPageIfc createPage( BWController c, bool autoLogin)
         {
             BWLoginPageIfc page;
-            String uri = String.Empty; ;
-            String content = String.Empty; ;
+            String uri = String.Empty;
+            String content = String.Empty;
             Dictionary<String, String> arguments = BWRuntime.getArgDict();
             // A -login page wins over -hybridbase; if it is unavailable, verifyPage nulls uri so
             // the later steps still run.
@@ -86,7 +86,7 @@ namespace JalnoVio
                 // Nulling uri makes callers treat the page as absent.
                 uri = null;
                 return false;
-            };
+            }
             return true;
         }
     }

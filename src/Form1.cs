@@ -702,11 +702,10 @@ namespace JalnoVio
         /// </summary>
         private BWExtTab lookupTab(BWPrcInfo pi)
         {
-            BWExtTab t = _tabStrip.Tabs.getTab(delegate(BWExtTab tt)
+            return _tabStrip.Tabs.getTab(delegate(BWExtTab tt)
             {
                 return tt.handlesProcess(pi);
             });
-            return t;
         }
 
         /// <summary>
@@ -830,7 +829,6 @@ namespace JalnoVio
                     {
                         try
                         {
-                            object tag = bhandle;
                             if (state)
                             {
                                 BWSysUtils.uiOp(this, delegate
@@ -852,8 +850,7 @@ namespace JalnoVio
                                 {
                                     // If a tab has no current process, this throws; the catch
                                     // below logs it.
-                                    bool result = tag.Equals(t.CurrentProcess.UniqueID);
-                                    return result;
+                                    return bhandle.Equals(t.CurrentProcess.UniqueID);
                                 });
                         }
                         catch (Exception x)
@@ -1107,7 +1104,6 @@ namespace JalnoVio
                                 using (Graphics g = tsp.CreateGraphics())
                                 {
                                     repaintLogo(g, true);
-                                    g.Dispose();
                                 }
                             }
                             catch (Exception)
@@ -1174,9 +1170,8 @@ namespace JalnoVio
 
         public void setProcStatus(string text)
         {
-            ToolStripItem tsi = siProcStatus;
-            tsi.ForeColor = Color.Black;
-            tsi.Text = text;
+            siProcStatus.ForeColor = Color.Black;
+            siProcStatus.Text = text;
             doUpdate();
         }
 
@@ -1208,9 +1203,8 @@ namespace JalnoVio
 
         public void setProcError(string text)
         {
-            ToolStripItem tsi = siProcStatus;
-            tsi.ForeColor = Color.Red;
-            tsi.Text = text;
+            siProcStatus.ForeColor = Color.Red;
+            siProcStatus.Text = text;
             doUpdate();
         }
 
@@ -1238,19 +1232,18 @@ namespace JalnoVio
         public void showConnectionInfo(string uri, long sid)
         {
             this.sid = sid;
-            ToolStripItem tsi = siSessionInfo;
             if (!string.IsNullOrEmpty(uri) && uri.StartsWith("https://"))
             {
-                tsi.DisplayStyle = ToolStripItemDisplayStyle.ImageAndText;
-                tsi.ImageAlign = ContentAlignment.MiddleLeft;
-                tsi.Image = Properties.Resources.Locked;
+                siSessionInfo.DisplayStyle = ToolStripItemDisplayStyle.ImageAndText;
+                siSessionInfo.ImageAlign = ContentAlignment.MiddleLeft;
+                siSessionInfo.Image = Properties.Resources.Locked;
             }
             else
             {
-                tsi.DisplayStyle = ToolStripItemDisplayStyle.Text;
+                siSessionInfo.DisplayStyle = ToolStripItemDisplayStyle.Text;
             }
-            tsi.Text = BWLogin.lookupAlias(uri) + " (Impressum)";
-            BWToolTip.setStripItemTip(tsi, "Session: " + sid);
+            siSessionInfo.Text = BWLogin.lookupAlias(uri) + " (Impressum)";
+            BWToolTip.setStripItemTip(siSessionInfo, "Session: " + sid);
             doUpdate();
             // Clears AcceptButton so Enter no longer triggers the login button after a connection.
             AcceptButton = null;
@@ -1301,9 +1294,8 @@ namespace JalnoVio
 
         public void showConnectionError(string error)
         {
-            ToolStripItem tsi = siProcStatus;
-            tsi.ForeColor = Color.Red;
-            tsi.Text = error;
+            siProcStatus.ForeColor = Color.Red;
+            siProcStatus.Text = error;
             doUpdate();
             _loginPage.enablePane(true);
         }
@@ -1371,17 +1363,15 @@ namespace JalnoVio
 
         public void showStatus(string s)
         {
-            ToolStripItem tsi = siProcStatus;
-            tsi.ForeColor = Color.Black;
-            tsi.Text = s;
+            siProcStatus.ForeColor = Color.Black;
+            siProcStatus.Text = s;
             doUpdate();
         }
 
         public void showError(string s)
         {
-            ToolStripItem tsi = siProcStatus;
-            tsi.ForeColor = Color.Red;
-            tsi.Text = s;
+            siProcStatus.ForeColor = Color.Red;
+            siProcStatus.Text = s;
             doUpdate();
         }
 
@@ -1722,7 +1712,7 @@ namespace JalnoVio
         public void syscmd_defLogin(string strLang)
         {
             // Throws if strLang is not a number.
-            int l = int.Parse(strLang.ToString());
+            int l = int.Parse(strLang);
             login(BWLogin.getDefaultServer(), string.Empty, string.Empty, string.Empty, l);
         }
 

@@ -66,15 +66,13 @@ namespace JalnoVio
         /// </summary>
         static void propagateStartupStatus(string msg, int perc) {
             if ( IsExtLaunched ) {
-                string sEvent = string.Format("status@{0}@{1}", msg, perc);
-                Console.WriteLine(sEvent);
+                Console.WriteLine(string.Format("status@{0}@{1}", msg, perc));
             }
         }
 
         static void propagateStartupVersion() {
             if ( IsExtLaunched ) {
-                string sEvent = string.Format("version@Version {0}", BWVersionServiceProxy.Default.getVersion());
-                Console.WriteLine(sEvent);
+                Console.WriteLine(string.Format("version@Version {0}", BWVersionServiceProxy.Default.getVersion()));
             }
         }
 
