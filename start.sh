@@ -12,5 +12,5 @@ mono "$SRV" --port=8731 --webport=8732 --pipe=VipWebPipe --ignore-stdin > "${TMP
 SRV_PID=$!
 trap 'kill $SRV_PID 2>/dev/null' EXIT
 for i in $(seq 50); do grep -q "AppServer ready" "${TMPDIR:-/tmp}/jalnovio-appserver.log" && break; sleep 0.2; done
-mono "$BIN/JalnoVio.exe" "$@"
+MONO_WINFORMS_XIM_STYLE=disabled mono "$BIN/JalnoVio.exe" "$@"
 exit $?

@@ -15,12 +15,15 @@ namespace JalnoVio.Tests
         /// <summary>
         /// Runs in the program's own application domain: once the main window shows, a thread
         /// asks it every 100 ms (a window timer stops under Mono when the splash thread ends)
-        /// until the splash has faded out, then it prints what the window shows and ends.
+        /// until the splash has faded out, then it prints what the window shows and ends. Mono
+        /// raises Idle on the splash thread too, which must not enumerate the forms meanwhile.
         /// </summary>
         static void probeMainWindow()
         {
+            Thread mainThread = Thread.CurrentThread;
             Application.Idle += (o, e) =>
             {
+                if (Thread.CurrentThread != mainThread) return;
                 Form1 main = Application.OpenForms.OfType<Form1>().FirstOrDefault(f => f.Visible);
                 if (main == null || main.Tag != null) return;
                 main.Tag = main;
